@@ -13,7 +13,6 @@ using ILRewriteProfilerHelper.Callouts;
 using System.Data;
 using ILRewriteProfilerHelper.Callouts.Implementations;
 using System.Diagnostics.Tracing;
-using ILRewriteProfilerHelper.Callouts.NDJII;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Sources;

@@ -958,7 +958,7 @@ namespace ILRewriteProfilerHelper
 			                         }
 
 			
-			                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32,0,  mongoOperatorType, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0/*status*/,null /*sqlparam*/, burnTime, 0/* exceptioncode*/);
+			                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32,0,  mongoOperatorType, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0/*status*/, null, null /*sqlparam*/, burnTime, 0/* exceptioncode*/);
 
 			                        strspan = Marshal.PtrToStringAnsi(spanPtr);
 
@@ -1003,7 +1003,7 @@ namespace ILRewriteProfilerHelper
                                             squery = squery.Substring(0, 2048);
                                         }
 
-                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0 /*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0 /*status*/, null, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
                                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                                    }
                                    else if (MName.EndsWith("Oracle.ManagedDataAccess.Client.OracleConnection.Open"))
@@ -1039,7 +1039,7 @@ namespace ILRewriteProfilerHelper
                                             squery = squery.Substring(0, 2048);
                                         }
 
-                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 /*status*/, oracleParam, burnTime, 0/* exceptioncode*/);
+                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 /*status*/, null, oracleParam, burnTime, 0/* exceptioncode*/);
                                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                                    }
                                 }

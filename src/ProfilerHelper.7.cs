@@ -194,7 +194,7 @@ namespace ILRewriteProfilerHelper
               // startFP creates the native transaction, and its TLS pointer is only available
               // afterwards through getTlsData_Bridge. The error flag must be checked before the
               // pointer is stored anywhere.
-              NativeMethods.startFP_BridgeCore(hdrStr, url, hdrValue2, NDCookieValue,NVCookieValue, hdrValue, timediff, timestamp, out TIErrorFlag);
+              NativeMethods.startFP_BridgeCore(hdrStr, url, hdrValue2, NDCookieValue,NVCookieValue, hdrValue, timediff, timestamp, ref TIErrorFlag);
               v_tlsData = NativeMethods.getTlsData_Bridge();
               // A nonzero flag ends the transaction at once with status 503 and frees the native
               // data before throwing. The pointer is then never written to Items or the native

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using System.Linq;
 using ILRewriteProfilerHelper.Native;
+using ILRewriteProfilerHelper.cHelper;
 
 namespace ILRewriteProfilerHelper
 {
