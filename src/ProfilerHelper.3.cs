@@ -201,10 +201,12 @@ namespace ILRewriteProfilerHelper
                                     break;
                                 }
 
-                                // In this form the message is read but not sent anywhere. A
-                                // non-string args1 makes the cast throw, and the outer catch
-                                // swallows it.
+                                // The message is escaped and handed to the native side, as in
+                                // the custom log case. A non-string args1 makes the cast throw,
+                                // and the outer catch swallows it.
                                 string logString = (string)args1;                               
+                                if (!String.IsNullOrEmpty(logString))
+                                    NativeMethods.dumpLogMessage_Bridge(tlsData, EscapeCharacter(logString));
 
                             }
                             break;
