@@ -13,8 +13,6 @@ namespace ILRewriteProfilerHelper.Tests
 {
     public class OtherJobsTests : StandTest
     {
-        static string TxOf(Record start) => start.Tx;
-
         void CallPlain(long finfo, object instance = null)
         {
             var state = ProfilerHelper.PriteriaBeginMethod<OtherJobsTests, object>(instance, finfo);
@@ -25,7 +23,7 @@ namespace ILRewriteProfilerHelper.Tests
         public void WorkItemRunsUnderTheRequestsTransactionOnAnotherThread()
         {
             StartRequest();
-            string tx = TxOf(Records("startFP_BridgeCore").Single());
+            string tx = Records("startFP_BridgeCore").Single().Tx;
             var workItem = new object();
             ProfilerHelper.PriteriaBeginMethod<OtherJobsTests, object>(workItem, 20);
             IntPtr afterExit = (IntPtr)(-1);
