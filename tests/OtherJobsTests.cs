@@ -187,8 +187,9 @@ namespace ILRewriteProfilerHelper.Tests
         public unsafe void ThirtyTwoBitHooksRecordARequestAndASqlCommand()
         {
             // The 32-bit exit reads the entry time at the address aLocalVar: memory below 2 GiB
-            // (MAP_32BIT) makes that address valid in this 64-bit process.
-            IntPtr local = Mmap(IntPtr.Zero, (UIntPtr)4096, 3, 0x62, -1, IntPtr.Zero);
+            // (a hint address there, taken when that range is free) makes that address valid in
+            // this 64-bit process.
+            IntPtr local = Mmap((IntPtr)0x20000000, (UIntPtr)4096, 3, 0x22, -1, IntPtr.Zero);
             Assert.InRange(local.ToInt64(), 1, int.MaxValue);
             *(long*)local = 1234567;
             var httpContext = new DefaultHttpContext();
