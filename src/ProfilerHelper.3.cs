@@ -270,14 +270,11 @@ namespace ILRewriteProfilerHelper
                                     // IntPtr.Zero. This overwrites whatever the worker thread had
                                     // before.
                                     async_op_hashmap.TryGetValue(objHashCode, out tlsData);
-                                }
 
-                                // The entry is removed even when it was not found, so each stored
-                                // context is used by one execution only. Get and remove are under
-                                // separate locks, so another thread can act on the same key
-                                // between them.
-                                lock (lockObject)
-                                {
+                                    // The entry is removed even when it was not found, so each
+                                    // stored context is used by one execution only. Get and remove
+                                    // are under one lock, so no other thread can act on the same
+                                    // key between them.
                                     Boolean blRetVal = async_op_hashmap.Remove(objHashCode);
                                 }
 
@@ -336,10 +333,6 @@ namespace ILRewriteProfilerHelper
                                 lock (lockObject)
                                 {
                                     async_op_hashmap.TryGetValue(objHashCode, out tlsData);
-                                }
-
-                                lock (lockObject)
-                                {
                                     Boolean blRetVal = async_op_hashmap.Remove(objHashCode);
                                 }
 
@@ -565,7 +558,7 @@ namespace ILRewriteProfilerHelper
                                 foreach (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> headers in resps.Headers)
                                 {
                                     String str = (String)headers.Value;
-                                    string fetchedVal = new StringBuilder(str).Replace("=", "%3d").ToString();
+                                    string fetchedVal = new StringBuilder(str).Replace("&", "%26").Replace("=", "%3d").ToString();
                                     sb.Append(headers.Key + "=" + fetchedVal + "&");
                                 }
                                 // Any trailing '&' or space left by the loop is removed.
@@ -596,15 +589,14 @@ namespace ILRewriteProfilerHelper
                                 // span, which uses -1.
                                 IntPtr result = NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, "", statusCode, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err, 0, 0);
 
-                                // In this fault path, a plain Exception("503") is thrown instead
-                                // of HavocException. The outer catch therefore swallows it and the
-                                // application does not see it. By then the transaction has already
-                                // been ended and its native data freed.
+                                // In this fault path the transaction is ended and its native
+                                // data freed, then a HavocException takes the fault to the
+                                // application.
                                 if (err != 0)
                                 {
                                     NativeMethods.endFP_Bridge(tlsData, longFunctionInfo, statusCode, startTime);
                                     NativeMethods.freeTLSData(tlsData);
-                                    throw new System.Exception("503");
+                                    throw new HavocException("The inbound call was terminated by a deliberate fault introduced by the agent.");
                                 }
                                 strspan = Marshal.PtrToStringAnsi(result);
 
@@ -1247,8 +1239,9 @@ namespace ILRewriteProfilerHelper
                             NativeMethods.startFP_BridgeCore(null, strName, "btStr", null, null, null, 0, startTime, ref fpErr);
                             if (fpErr != 0)
                             {
-                                // A fault at start is reported against the thread's earlier
-                                // tlsData, because the new one has not been fetched yet.
+                                // A fault at start is reported against the transaction that
+                                // startFP just created.
+                                tlsData = NativeMethods.getTlsData_Bridge();
                                 NativeMethods.SendToNDC_BridgeCore(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_FAULT_END, strName, -1, 0, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, startTime, 0);
                                 NativeMethods.endFP_Bridge(tlsData, longFunctionInfo, 0, startTime);
                                 throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");

@@ -69,17 +69,19 @@ public partial class ProfilerHelper
 	          try{
 	            int elapsedTime = 0;
 	            int httpStatusCode = 0;
-	    // The hosting context argument exposes HttpContext only through reflection here, and the
-	    // value is cast to DefaultHttpContext.
-	    var httpContext = (DefaultHttpContext)args1.GetType().GetProperty("HttpContext").GetValue(args1, null);
+	    // The hosting context argument exposes HttpContext only through reflection here. Without
+	    // one, 0 is sent as the status code, and the depth and TLS data are still released below.
+	    var httpContext = args1?.GetType().GetProperty("HttpContext")?.GetValue(args1, null) as HttpContext;
 	    if(httpContext == null)
 	    {
                Log(1, "Leave:HttpContext is passed null for method: [" + methodName + "]");
-               break;
             }
+            else
+            {
             // The status code is read on exit, so it reflects what the pipeline set during the
             // request.
             httpStatusCode = httpContext.Response.StatusCode;
+            }
             //fromrequestbridge
             try{
                  // The request is reported before the helper depth is lowered and the TLS data may
@@ -116,6 +118,7 @@ public partial class ProfilerHelper
                StackTrace T = new StackTrace(e,true);
                int line1 = T.GetFrame(0).GetFileLineNumber();
                int line = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
+               Log(1, "Leave:Exception for method: [" + methodName + "] " + e.Message + "---line no=" + line);
             }
             }else if(methodName.StartsWith("System.Web.HttpRuntime.ProcessRequestNoDemand(")){
                         int elapsedTime = 0;
@@ -325,7 +328,7 @@ public partial class ProfilerHelper
 		    TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
 		    complete4 = 0;
 		  }
-		  IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, args0.GetHashCode());
+		  IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete4, null, null, starttime, args0.GetHashCode());
 	      }
 	    break;
 	    // Tag 83 is handled on exit by doing nothing.

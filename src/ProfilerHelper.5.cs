@@ -6,6 +6,7 @@ using System.Diagnostics; //for StackTrace
 using System.Security;
 using System.Text;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Primitives;
 using System.Collections.Generic;
 using System.IO;
@@ -230,15 +231,11 @@ namespace ILRewriteProfilerHelper
                                             // discarded, and the zero check below stops the
                                             // branch.
                                             async_op_hashmap.TryGetValue(objectHash, out tlsData);
+
+                                            // Each stored entry is taken at most once. It is removed
+                                            // even when the lookup found nothing, under the same lock.
+                                            bool status = async_op_hashmap.Remove(objectHash); //remove after just fetch
                                         }
-
-                                     lock (lockObject)
-                                     {
-
-                                        // Each stored entry is taken at most once. It is removed
-                                        // even when the lookup found nothing.
-                                        bool status = async_op_hashmap.Remove(objectHash); //remove after just fetch
-                                     }
 
 
                                      if (tlsData == IntPtr.Zero)
@@ -300,13 +297,8 @@ namespace ILRewriteProfilerHelper
                                             // Same fetch-then-remove pattern as ExecuteWorkItem,
                                             // keyed on the async result object in args0.
                                             async_op_hashmap.TryGetValue(objectHash, out tlsData);
+                                            bool status = async_op_hashmap.Remove(objectHash); //remove after just fetch
                                         }
-
-                                     lock (lockObject)
-                                     {
-
-                                        bool status = async_op_hashmap.Remove(objectHash); //remove after just fetch
-                                     }
 
 
                                      if (tlsData == IntPtr.Zero)
@@ -498,10 +490,10 @@ namespace ILRewriteProfilerHelper
                                     // StringValues conversion. This is why commas are escaped
                                     // later.
                                     string val = (string)keyValueForHeaders.Value;
-                                    // '=' inside values is escaped before joining, so each pair
-                                    // can still be split at its first '=' and at '&'. Keys are not
-                                    // escaped.
-                                    string values = new StringBuilder(val).Replace("=", "%3d").ToString();                                   
+                                    // '&' and '=' inside values are escaped before joining, so
+                                    // each pair can still be split at its first '=' and at '&'.
+                                    // Keys are not escaped.
+                                    string values = new StringBuilder(val).Replace("&", "%26").Replace("=", "%3d").ToString();                                   
                                     httpRespStrBuilder.Append(keyValueForHeaders.Key + "=" + values + "&");                                  
                                     }
 
@@ -639,10 +631,8 @@ namespace ILRewriteProfilerHelper
                                    if (validType)
                                    {
 
-                                      // SocketsHttpHandler is matched by prefix with "(", so only
-                                      // names carrying a parameter list match it.
                                       if (MName.EndsWith("System.Net.Http.HttpClient.SendAsync") || MName.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") ||
-                                         MName.EndsWith("System.Net.Http.HttpClient.GetAsync") || MName.StartsWith("System.Net.Http.SocketsHttpHandler.SendAsync("))
+                                         MName.EndsWith("System.Net.Http.HttpClient.GetAsync") || MName.EndsWith("System.Net.Http.SocketsHttpHandler.SendAsync"))
 			                         {
 			                            HttpRequestMessage request = (HttpRequestMessage)args1;
 			                            if (request == null)
@@ -653,10 +643,10 @@ namespace ILRewriteProfilerHelper
 
 			                            int isConfiguredBackend = get_configBackendName();
 			                            string backendNameForHttpClient = null;
-			                            // Only HttpClient.SendAsync names with a parameter list
-			                            // pass the HttpClient instance. GetAsync and the handler
-			                            // methods derive the backend from the request alone.
-			                            if (MName.StartsWith("System.Net.Http.HttpClient.SendAsync("))
+			                            // Only HttpClient.SendAsync passes the HttpClient
+			                            // instance. GetAsync and the handler methods derive the
+			                            // backend from the request alone.
+			                            if (MName.EndsWith("System.Net.Http.HttpClient.SendAsync"))
 			                            {
 				                            backendNameForHttpClient = getBackendNameForHttpClient((HttpClient)args0, request, isConfiguredBackend);
 			                            }
@@ -842,7 +832,10 @@ namespace ILRewriteProfilerHelper
 
                                       string instance = (string)args1;
 
-                                      string cachedValue = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+                                      // GetString is the hooked method itself, so the value is
+                                      // read the way it reads it: the cache's Get, as UTF-8.
+                                      byte[] cachedBytes = ((IDistributedCache)args0).Get(instance);
+                                      string cachedValue = cachedBytes == null ? null : Encoding.UTF8.GetString(cachedBytes);
                                       
                                       if (type == null)
                                       {

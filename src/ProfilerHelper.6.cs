@@ -15,6 +15,7 @@ using System.Runtime.CompilerServices;
 using ILRewriteProfilerHelper.Native;
 
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Caching.Distributed;
 using System.Linq;
 
 namespace ILRewriteProfilerHelper
@@ -155,21 +156,20 @@ namespace ILRewriteProfilerHelper
                                    {
                                        int helperDepth2 = 0;
                                        int respCode = 0;
-                                       // The context is read through reflection from args1 and
-                                       // cast to DefaultHttpContext. Any other context type throws
-                                       // InvalidCastException here, which the surrounding catch
-                                       // swallows, so nothing is reported for that request.
-                                       DefaultHttpContext httpContext2 = (DefaultHttpContext)args1.GetType().GetProperty("HttpContext").GetValue(args1, null);
+                                       // The context is read through reflection from args1. Without
+                                       // one, 0 is sent as the response code, as on the System.Web
+                                       // path, and the depth and TLS data are still released below.
+                                       HttpContext httpContext2 = args1?.GetType().GetProperty("HttpContext")?.GetValue(args1, null) as HttpContext;
                                        if (httpContext2 == null)
                                        {
                                          Log(1, "Leave:HttpContext is passed null for method: [" + methodNameStr + "]");
-                                         // Returning here also skips reducing the helper depth for
-                                         // this request.
-                                         return;
                                        }
-                                       // The status code is read at exit, so the reported response
-                                       // code is the one the pipeline finally set.
-                                       respCode = httpContext2.Response.StatusCode;
+                                       else
+                                       {
+                                         // The status code is read at exit, so the reported
+                                         // response code is the one the pipeline finally set.
+                                         respCode = httpContext2.Response.StatusCode;
+                                       }
 
                                        try
                                        {
@@ -208,6 +208,7 @@ namespace ILRewriteProfilerHelper
                                    }
                                    catch(Exception e)
                                    {
+                                       Log(1, "Leave:Exception for method: [" + methodNameStr + "] " + e.Message);
                                    }
                               
                                return;
@@ -291,9 +292,7 @@ namespace ILRewriteProfilerHelper
 
                    if(exitSucceeded)
                    {
-                      // The SocketsHttpHandler match uses StartsWith with "(", so only names that
-                      // start with that method and its parameter list match.
-                      if (methodNameStr.EndsWith("System.Net.Http.HttpClient.SendAsync") || methodNameStr.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") || methodNameStr.EndsWith("System.Net.Http.HttpClient.GetAsync") || methodNameStr.StartsWith("System.Net.Http.SocketsHttpHandler.SendAsync("))
+                      if (methodNameStr.EndsWith("System.Net.Http.HttpClient.SendAsync") || methodNameStr.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") || methodNameStr.EndsWith("System.Net.Http.HttpClient.GetAsync") || methodNameStr.EndsWith("System.Net.Http.SocketsHttpHandler.SendAsync"))
                       {
 
                          // This cast throws if args1 is not an HttpRequestMessage. The outer catch
@@ -308,7 +307,7 @@ namespace ILRewriteProfilerHelper
 
                         int configBackendName14 = get_configBackendName();
                         String backendName16 = null;
-                        if(methodNameStr.StartsWith("System.Net.Http.HttpClient.SendAsync("))
+                        if(methodNameStr.EndsWith("System.Net.Http.HttpClient.SendAsync"))
                         {
                          // HttpClient.get_BaseAddress() - For each request we are getting base address and then appending relative path
                           backendName16 = getBackendNameForHttpClient((System.Net.Http.HttpClient)args0, req17, configBackendName14);
@@ -507,7 +506,8 @@ namespace ILRewriteProfilerHelper
                         // This cast throws if args1 is not a string, and then nothing is reported.
                         string strGetKey = (string) args1;               
                         // From task (out param) find local result 
-                        string strGetValue = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+                        byte[] getBytes = ((IDistributedCache)args0).Get(strGetKey);
+                        string strGetValue = getBytes == null ? null : System.Text.Encoding.UTF8.GetString(getBytes);
                         if (t2 == null)
                         {
                              Log(0, "Enter:RedisCache object is passed null ");

@@ -138,9 +138,9 @@ namespace ILRewriteProfilerHelper
                     // The header may appear more than once in the request; keep only the first value.
                     if(!string.IsNullOrEmpty(hdrValue))
                     {
-                      // Repeated headers are joined as "a, b", so cutting at the first ", " keeps
-                      // "a". A value that starts with ", " is kept whole.
-                      int nsHdrFirstCommaIndex = hdrValue.IndexOf(", ");
+                      // Repeated headers are joined as "a, b" or "a,b", so cutting at the first
+                      // "," keeps "a". A value that starts with "," is kept whole.
+                      int nsHdrFirstCommaIndex = hdrValue.IndexOf(',');
                       if (nsHdrFirstCommaIndex > 0)
                       {
                         hdrValue = hdrValue.Substring(0, nsHdrFirstCommaIndex);
@@ -175,8 +175,8 @@ namespace ILRewriteProfilerHelper
               foreach (KeyValuePair<string, StringValues> header in request.Headers)
               {
                 // Joining StringValues gives one comma-separated string for repeated headers. The
-                // "=" is escaped so the key=value&key=value layout can still be split.
-                string ReplacedHeader = new StringBuilder((string)header.Value).Replace("=", "%3D").ToString();
+                // "&" and "=" are escaped so the key=value&key=value layout can still be split.
+                string ReplacedHeader = new StringBuilder((string)header.Value).Replace("&", "%26").Replace("=", "%3D").ToString();
 
                 headers.Append(header.Key + "=" + ReplacedHeader + "&");
               }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
@@ -187,7 +188,7 @@ namespace ILRewriteProfilerHelper
             // asynchronous completion. Every other return type is reported with a null return
             // value.
             bool isAsyncReturnType = returnValue is Task;
-            bool isValueTask = returnValue is ValueTask;
+            bool isValueTask = returnValue is ValueTask || (returnValue != null && returnValue.GetType().IsGenericType && returnValue.GetType().GetGenericTypeDefinition() == typeof(ValueTask<>));
             if (!isAsyncReturnType && !isValueTask)
             {
                 //Parameter returnValue can only be passed for third party return types(Task/ValueTask), not for all types, as anatomy is different for them
@@ -195,13 +196,19 @@ namespace ILRewriteProfilerHelper
             }
             else
             {
-                // The returned Task or ValueTask is passed as an object, so a ValueTask is boxed
-                // here. The caller still gets the original value through the CallTargetReturn
-                // below.
-                MgdExitedFunction64((uint)0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, returnValue, state._query);
+                // The returned Task is passed as an object. A ValueTask may be consumed only once,
+                // so its Task is taken here and handed on, and the caller gets a ValueTask over
+                // that same Task through the CallTargetReturn below.
+                object task = returnValue;
+                if (isValueTask)
+                {
+                    task = returnValue.GetType().GetMethod("AsTask").Invoke(returnValue, null);
+                    returnValue = (TReturn)Activator.CreateInstance(returnValue.GetType(), task);
+                }
+                MgdExitedFunction64((uint)0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, task, state._query);
             }
-            // The return value is always passed through unchanged, so instrumentation never alters
-            // what the caller receives.
+            // The return value is passed through with the same result, so instrumentation never
+            // alters what the caller receives.
             return new CallTargetReturn<TReturn>(returnValue);
         }
 
@@ -296,17 +303,20 @@ namespace ILRewriteProfilerHelper
                             Log(1, "The type object is null");
                             break;
                         }
-                        HttpContext httpContext = (HttpContext)type.GetProperty("HttpContext").GetValue(args1, null);
+                        // System.Web's context holds its headers in Request.Headers, a
+                        // NameValueCollection.
+                        object request = type.GetProperty("Request").GetValue(args1, null);
+                        NameValueCollection requestHeaders = (NameValueCollection)request.GetType().GetProperty("Headers").GetValue(request, null);
 
-                        if (httpContext == null)
+                        if (requestHeaders == null)
                         {
                             break;
                         }
-                        if (httpContext.Request.Headers.ContainsKey(headerKeyValue[j]))
+                        if (requestHeaders.Get(headerKeyValue[j]) != null)
                         {
-                            httpContext.Request.Headers.Remove(headerKeyValue[j]);
+                            requestHeaders.Remove(headerKeyValue[j]);
                         }
-                        httpContext.Request.Headers.Add(headerKeyValue[j], headerKeyValue[j + 1]);
+                        requestHeaders.Add(headerKeyValue[j], headerKeyValue[j + 1]);
                     }
                     else if (args1.GetType().ToString() == "System.Net.HttpWebRequest" && j + 1 < headerKeyValue.Length)
                     {
@@ -440,7 +450,8 @@ namespace ILRewriteProfilerHelper
                     return "http|NA|NA|NA";
                 }
                 String backend_name = "";
-                string uri_host = hreq.RequestUri.Host;
+                // The authority holds the port when it is not the scheme's default.
+                string uri_host = hreq.RequestUri.Authority;
 
                 String port = "NA";
                 string backend_name1 = null;
@@ -457,12 +468,12 @@ namespace ILRewriteProfilerHelper
                 String prt = urlstring.Substring(0, urlstring.IndexOf(":"));
                 if (prt != null)
                 {
-                    backend_name = prt + "://" + uri_host;
+                    backend_name = prt + "://" + hreq.RequestUri.Host;
 
                     //Extract Port Number and value
-                    separateProt = StringFunctions.StrRChr(uri_host, ':');
-                    // The port field is filled from the host only when the host string contains
-                    // ':'. Otherwise the port stays "NA".
+                    // The port field is filled only when the authority carries a port (its last
+                    // ':', after an IPv6 host's brackets). Otherwise the port stays "NA".
+                    separateProt = hreq.RequestUri.IsDefaultPort ? null : StringFunctions.StrRChr(uri_host, ':');
                     if (separateProt != null)
                     {
                         //Extract Virtual Host
@@ -525,7 +536,7 @@ namespace ILRewriteProfilerHelper
             String backend_name1 = "";
             // The host comes from Address rather than RequestUri, so it follows the address the
             // request is actually sent to.
-            string uri_host = hreq.Address.Host;
+            string uri_host = hreq.Address.Authority;
 
             String port = "NA";
             port = urlstring.Substring(urlstring.IndexOf("//") + 2);
@@ -538,10 +549,10 @@ namespace ILRewriteProfilerHelper
             String prt = urlstring.Substring(0, urlstring.IndexOf(":"));
             if (prt != null)
             {
-                backend_name1 = prt + "://" + uri_host;
+                backend_name1 = prt + "://" + hreq.Address.Host;
 
                 //Extract Port Number and value
-                separateProt = StringFunctions.StrRChr(uri_host, ':');
+                separateProt = hreq.Address.IsDefaultPort ? null : StringFunctions.StrRChr(uri_host, ':');
                 if (separateProt != null)
                 {
                     //Extract Virtual Host
@@ -674,6 +685,11 @@ namespace ILRewriteProfilerHelper
                             // protocol = tcp (as tcp:)
                             protocol = v_hostlist.Substring(0, second_colon_index);
                         }
+                        else
+                        {
+                            // server = hostname
+                            server = v_hostlist;
+                        }
                     }
                     else
                     {
@@ -756,11 +772,12 @@ namespace ILRewriteProfilerHelper
                 else if (arr_backend_name[i].ToUpper().Contains("DATABASE") || arr_backend_name[i].ToUpper().Contains("DATA SOURCE") || arr_backend_name[i].ToUpper().Contains("INITIAL CATALOG"))
                 {
                     database = arr_backend_name[i].Substring(arr_backend_name[i].IndexOf("=") + 1);
-                    // Any '.' in the value, such as "." or a dotted host name, sets server to the
-                    // local machine name.
+                    // A '.' in the value marks a server: "." (or ".\INSTANCE") is the local
+                    // machine, and a dotted host name or address is that host.
                     if (arr_backend_name[i].Substring(arr_backend_name[i].IndexOf("=") + 1).Contains("."))
                     {
-                        server = System.Environment.MachineName;
+                        server = database.Split('\\')[0];
+                        if (server == ".") server = System.Environment.MachineName;
                     }
                     else if (arr_backend_name[i].ToUpper().Contains("INITIAL CATALOG"))
                     {

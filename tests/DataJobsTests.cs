@@ -75,6 +75,23 @@ namespace ILRewriteProfilerHelper.Tests
         }
 
         [Fact]
+        public void CommandReturningAValueTaskIsRecordedWhenItCompletes()
+        {
+            StartRequest();
+            var command = new MySqlCommand("SELECT 4", new MySqlConnection("Server=mysql1;Database=shop"));
+            var completion = new TaskCompletionSource<object>();
+            object reader = new object();
+
+            var state = ProfilerHelper.PriteriaBeginMethod<DataJobsTests, MySqlCommand>(command, 36);
+            ValueTask<object> returned = ProfilerHelper.PriteriaEndMethod<DataJobsTests, MySqlCommand, ValueTask<object>>(command, new ValueTask<object>(completion.Task), null, in state).GetReturnValue();
+            Assert.DoesNotContain(Sends(36), r => r["status"] == "200");
+            completion.SetResult(reader);
+
+            Assert.Same(reader, returned.Result);
+            Assert.Equal("1", Sends(36).Single(r => r["status"] == "200")["done"]);
+        }
+
+        [Fact]
         public void MySqlCommandIsRecordedWithItsBackend()
         {
             StartRequest();
@@ -221,6 +238,9 @@ namespace ILRewriteProfilerHelper.Tests
         [InlineData(@"Server=\\sqlbox\pipe\sql\query;Database=Sales", "NA|sqlbox|NA|NA|Sales|NA|NA|NA|NA|NA|NA")]
         [InlineData("Server=np:db2\\INST;Database=Sales", "np|db2|NA|NA|Sales|NA|NA|NA|NA|NA|NA")]
         [InlineData("Server=db3;Port=1444;Database=a,b", "NA|db3|1444|NA|a_b|NA|NA|NA|NA|NA|NA")]
+        [InlineData("Server=db4,1433;Database=Sales", "NA|db4|1433|NA|Sales|NA|NA|NA|NA|NA|NA")]
+        [InlineData("Data Source=db5.example.com;Initial Catalog=Sales", "NA|db5.example.com|NA|NA|Sales|NA|NA|NA|NA|NA|NA")]
+        [InlineData(@"Data Source=.\SQLEXPRESS;Initial Catalog=Sales", "NA|{machine}|NA|NA|Sales|NA|NA|NA|NA|NA|NA")]
         public void SqlServerConnectionStringGivesTheBackendName(string connectionString, string expected)
         {
             Assert.Equal(expected.Replace("{machine}", Environment.MachineName), ProfilerHelper.getBackendNameForSql(connectionString));

@@ -5,6 +5,9 @@ using System.Threading;
 using ILRewriteProfilerHelper.Native;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Options;
 using Serilog.Events;
 using Serilog.Parsing;
 using Xunit;
@@ -184,7 +187,7 @@ namespace ILRewriteProfilerHelper.Tests
         static extern IntPtr Mmap(IntPtr address, UIntPtr length, int protection, int flags, int fd, IntPtr offset);
 
         [Fact]
-        public unsafe void ThirtyTwoBitHooksRecordARequestAndASqlCommand()
+        public unsafe void ThirtyTwoBitHooksRecordARequestASqlCommandAndACacheRead()
         {
             // The 32-bit exit reads the entry time at the address aLocalVar: memory below 2 GiB
             // (a hint address there, taken when that range is free) makes that address valid in
@@ -198,9 +201,12 @@ namespace ILRewriteProfilerHelper.Tests
             object context = HostingContext(httpContext);
             var command = new SqlCommand("SELECT 1 WHERE id = @id", new SqlConnection("Server=db9;Database=Sales"));
             command.Parameters.AddWithValue("@id", 3);
+            var cache = new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions()));
 
             ProfilerHelper.MgdEnteredFunction32(0, 33, (int)local, null, context, null, null, null);
             ProfilerHelper.MgdEnteredFunction32(0, 34, (int)local, command, null, null, null, null);
+            ProfilerHelper.MgdEnteredFunction32(0, 35, (int)local, cache, "cart:7", null, null, null);
+            ProfilerHelper.MgdExitedFunction32(0, 35, (int)local, cache, "cart:7", null, null, null);
             httpContext.Response.StatusCode = 404;
             ProfilerHelper.MgdExitedFunction32(0, 33, (int)local, null, context, null, null, null);
 
@@ -208,6 +214,8 @@ namespace ILRewriteProfilerHelper.Tests
             Assert.Equal("/legacy", Sends(33)[0]["url"]);
             Record sql = Sends(34).Single();
             Assert.Equal(("SELECT 1 WHERE id = @id", "@id: 3"), (sql["url"], sql["param"]));
+            Assert.Equal(2, Sends(35).Count);
+            Assert.Equal("cart:7".GetHashCode().ToString(), Sends(35)[0]["hash"]);
             Record exit = Sends(33)[1];
             Assert.Equal(("1", "404", "1234567"), (exit["eventType"], exit["status"], exit["startTime"]));
         }

@@ -95,7 +95,7 @@ namespace ILRewriteProfilerHelper.Tests
             Record faultEnd = Sends(7).Single(r => r.Call == "SendToNDC_BridgeCore");
             Assert.Equal("1", faultEnd["eventType"]);
             Assert.Equal("503", faultEnd["status"]);
-            Assert.Equal("http|stock|NA|http://stock:81/items", faultEnd["url"]);
+            Assert.Equal("http|stock|81|http://stock:81/items", faultEnd["url"]);
         }
 
         [Fact]
@@ -157,12 +157,25 @@ namespace ILRewriteProfilerHelper.Tests
             ProfilerHelper.PriteriaEndMethod<WebJobsTests, HttpWebRequest, WebResponse>(request, null, null, in state);
 
             Record entry = Sends(8)[0];
-            Assert.Equal("http|billing|NA|billing:9000/invoices/7", entry["backend"]);
+            Assert.Equal("http|billing|9000|billing:9000/invoices/7", entry["backend"]);
             Assert.StartsWith("tx=" + entry.Tx + ";", request.Headers["QualatraNDFPInstance"]);
             // The stand-in sends "X-Trace:<tx>:<seq>"; the value is cut at its ':'.
             Assert.Equal(entry.Tx, request.Headers["X-Trace"]);
             Assert.Equal(entry.Tx, request.Headers["X-Span"]);
             Assert.Equal("200", Sends(8)[1]["status"]);
+        }
+
+        [Fact]
+        public void PropagationHeadersReplaceThoseOfASystemWebRequest()
+        {
+            StartRequest();
+            var context = new System.Web.HttpContext();
+            context.Request.Headers.Add("X-Trace", "upstream");
+
+            ProfilerHelper.getpropogationheader(context, NativeMethods.getTlsData_Bridge());
+
+            string tx = Records("startFP_BridgeCore").Single().Tx;
+            Assert.Equal((tx, tx), (context.Request.Headers["X-Trace"], context.Request.Headers["X-Span"]));
         }
 
         [Fact]
@@ -205,6 +218,7 @@ namespace ILRewriteProfilerHelper.Tests
         [Theory]
         [InlineData(0, "https://h/a/b", "https|h|NA|https://h/a/b")]
         [InlineData(2, "https://h/a/b", "https://h/a/")]
+        [InlineData(0, "http://[::1]:81/a", "http|[::1]|81|http://[::1]:81/a")]
         public void HttpClientHandlerBackendNameFollowsTheNamingMode(int mode, string url, string expected)
         {
             Assert.Equal(expected, ProfilerHelper.getBackendNameForHttpClientHandler(new HttpRequestMessage(HttpMethod.Get, url), mode));
@@ -216,4 +230,11 @@ namespace ILRewriteProfilerHelper.Tests
             Assert.Equal("http|NA|NA|NA", ProfilerHelper.getBackendNameForHttpClient(new HttpClient(), new HttpRequestMessage(HttpMethod.Get, "stock"), 0));
         }
     }
+}
+
+namespace System.Web
+{
+    /// <summary>The part of System.Web's request context that header propagation writes to.</summary>
+    public class HttpRequest { public System.Collections.Specialized.NameValueCollection Headers { get; } = new System.Collections.Specialized.NameValueCollection(); }
+    public class HttpContext { public HttpRequest Request { get; } = new HttpRequest(); }
 }

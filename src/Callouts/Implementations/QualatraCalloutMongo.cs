@@ -51,8 +51,8 @@ namespace ILRewriteProfilerHelper.Callouts.Implementations
                 // example {find: "users"} gives ("find", "users").
                 var (opType, collection) = ExtractOperationAndCollection(args0);
 
-                // Skip internal/health/ping commands
-                if (opType == "isMaster" || opType == "hello")
+                // Skip internal/health/ping commands, and commands whose operation can't be read
+                if (string.IsNullOrEmpty(opType) || opType == "isMaster" || opType == "hello")
                 {
                     ProfilerHelper.Log((int)LogLevel.INFO, "[Mongo] Skipping internal operation: " + opType);
                     return false;
@@ -104,7 +104,7 @@ namespace ILRewriteProfilerHelper.Callouts.Implementations
 
                 // Must stay in step with the skip list in beginCalloutImp, or an end event would
                 // arrive that has no begin.
-                if (opType == "isMaster" || opType == "hello")
+                if (string.IsNullOrEmpty(opType) || opType == "isMaster" || opType == "hello")
                 {
                     ProfilerHelper.Log((int)LogLevel.INFO, "[Mongo] Skipping internal operation: " + opType);
                     return false;
