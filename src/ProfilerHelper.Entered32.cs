@@ -85,9 +85,9 @@ namespace ILRewriteProfilerHelper
                 // thread is already tagged.
                 if (callOut != 0)
                 {
-                    switch (callOut)
+                    switch ((callouts)callOut)
                     {
-                        case 35:
+                        case callouts.HTTP_ENTRY:
                             {
                                 string url = "UnknownUrl";
                                 string requestHeader = null;
@@ -174,7 +174,7 @@ namespace ILRewriteProfilerHelper
                                 
                             } break;
 
-                        case 5:
+                        case callouts.ASYNC_CALL:
                             {
                                 // Enqueue side of the thread hand-off. The current thread's
                                 // tlsData is stored under the callback object's hash, and
@@ -449,7 +449,7 @@ namespace ILRewriteProfilerHelper
                                 break;
                             }
 
-                        case 4:
+                        case callouts.TX_EXIT:
                             {
                                 // Every branch of this case needs a tagged thread, so one check
                                 // covers them all.
@@ -596,7 +596,7 @@ namespace ILRewriteProfilerHelper
 
                             break;
 
-                        case 3:
+                        case callouts.HTTP_CALLOUT:
                             {
                                 // With no tagged thread, only a stack trace is offered to the
                                 // native side. It is logged only when the native side accepts it.
@@ -744,7 +744,7 @@ namespace ILRewriteProfilerHelper
 
                             } break;
 
-                        case 16:
+                        case callouts.REDIS:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -801,7 +801,7 @@ namespace ILRewriteProfilerHelper
                              } 
                              break;
 
-                        case 10:
+                        case callouts.MSSQL_CALLOUT:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -889,7 +889,7 @@ namespace ILRewriteProfilerHelper
                             } 
                             break;
 
-                        case 15:
+                        case callouts.MONGO_DB:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -959,7 +959,7 @@ namespace ILRewriteProfilerHelper
                                 }
                             }
                             break;
-                        case 28://Oracle   
+                        case callouts.ORACLE://Oracle   
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -1040,7 +1040,7 @@ namespace ILRewriteProfilerHelper
                             } 
                             break;
 
-                        case 83:
+                        case callouts.CUSTOM_LOG:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -1117,7 +1117,7 @@ namespace ILRewriteProfilerHelper
                             }
                             break;
 
-                        case 6:
+                        case callouts.CUSTOM_ENTRY:
                             {
                                 int fpStatus = 0;
                                 // This case starts a flow of its own without a web request. It
@@ -1138,7 +1138,7 @@ namespace ILRewriteProfilerHelper
 
 #region ND_MQ_ProtocolSupport
 
-                        case 13:
+                        case callouts.RABBITMQ_CALLOUT:
                             {
                                 // The callout header is fetched from the consumer tag's connection
                                 // string but is not attached to any message here.
@@ -1167,7 +1167,7 @@ namespace ILRewriteProfilerHelper
                             }
                             break;
 #endregion ND_MQ_ProtocolSupport
-                        case 100:
+                        case callouts.MOVENEXT_METHOD:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {

@@ -89,13 +89,13 @@ namespace ILRewriteProfilerHelper
 
                 if (isCallOut != 0)
                 {
-                    switch (isCallOut)
+                    switch ((callouts)isCallOut)
                     {
 
                         // Kind 35 covers request-entry points. The ASP.NET Core branch creates the
                         // transaction from the HttpContext. The log-method branches only check
                         // that a transaction exists and that data transfer is enabled.
-                        case 35:
+                        case callouts.HTTP_ENTRY:
                             // This placeholder stays as the URL when the ASP.NET Core branch is
                             // not taken, for example for the System.Web entry point.
                             string urlName = "UnknownUrl";
@@ -215,7 +215,7 @@ namespace ILRewriteProfilerHelper
                         // hops. At enqueue time the current tlsData is stored under the work
                         // item's hash code. At execute time it is taken back and bound to the
                         // worker thread.
-                        case 5:
+                        case callouts.ASYNC_CALL:
                             if (strName.StartsWith("System.Threading.ThreadPool.QueueUserWorkItemHelper("))
                             {
                                 if (tlsData == System.IntPtr.Zero)
@@ -520,7 +520,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 4 covers request-exit points. They close the transaction opened at
                         // entry and send response headers.
-                        case 4:
+                        case callouts.TX_EXIT:
                             if (tlsData == System.IntPtr.Zero)
                             {
                                 Log(ConstantParams.ERROR, "Break as tlsData is null from Bridge, CallContext and ND_TX_DATA for method: ["+strName+"] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "]", "/home/team/Develop/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperQualatra/ProfilerHelper.cs", 2671, "MgdEnteredFunction64");
@@ -662,7 +662,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 3 covers outbound HTTP. With no transaction, the stack is sent to
                         // the native side instead, so untraced callers can be found.
-                        case 3:
+                        case callouts.HTTP_CALLOUT:
                             if (tlsData == System.IntPtr.Zero)
                             {
                                 string stack = Environment.StackTrace;
@@ -817,7 +817,7 @@ namespace ILRewriteProfilerHelper
                         // Kind 16 covers the Redis client. args0 is the multiplexer, which gives
                         // the backend name, and args1 is the message, whose public Command
                         // property gives the command text.
-                        case 16:
+                        case callouts.REDIS:
                             if (args0 == null)
                             {
                                 Log(ConstantParams.ERROR, "args0(instnace) is null; skip this callout.", "/home/team/Develop/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperQualatra/ProfilerHelper.cs", 2982, "MgdEnteredFunction64");
@@ -858,7 +858,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 10 covers SQL Server commands from both client libraries. The
                         // command text goes out as the query and the parameters as extra data.
-                        case 10:
+                        case callouts.MSSQL_CALLOUT:
                             if (tlsData == System.IntPtr.Zero)
                             {
                                 string stackTrace = Environment.StackTrace;
@@ -924,7 +924,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 29 covers MySQL, for both connector libraries. The flow is the same
                         // as for SQL Server.
-                        case 29:
+                        case callouts.MYSQL_CALLOUT:
                             if (tlsData == System.IntPtr.Zero)
                             {
                                 string stackTrace = Environment.StackTrace;
@@ -987,7 +987,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 20 covers PostgreSQL, with the same flow and thread-local state as
                         // MySQL.
-                        case 20:
+                        case callouts.PG:
                             if (strName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReader(")
                                     || strName.StartsWith("Npgsql.NpgsqlCommand.ExecuteNonQueryAsync(")
                                     || strName.StartsWith("Npgsql.NpgsqlCommand.ExecuteScalarAsync(")
@@ -1037,7 +1037,7 @@ namespace ILRewriteProfilerHelper
                         // through Init and then reads the arguments itself. Its state is
                         // overwritten on every call, so it only holds correct values between these
                         // two calls.
-                        case 15:
+                        case callouts.MONGO_DB:
 
                             QualatraCalloutMongo mongoHelper = Callouts.Implementations.QualatraCalloutMongo.Instance;
                             mongoHelper.Init(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, null, -1,
@@ -1049,7 +1049,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 36 covers Cosmos DB, with the same Init-then-begin pattern on a
                         // shared singleton.
-                        case 36:
+                        case callouts.COSMOS_DB:
 
                             QualatraCalloutCosmos cosmosHelper = Callouts.Implementations.QualatraCalloutCosmos.Instance;
                             cosmosHelper.Init(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, null, -1,
@@ -1061,7 +1061,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 28 covers Oracle. The older System.Data.OracleClient path sends no
                         // parameters and never applies fault injection.
-                        case 28:
+                        case callouts.ORACLE:
                             if (tlsData == System.IntPtr.Zero)
                             {
                                 string stackTrace = Environment.StackTrace;
@@ -1141,7 +1141,7 @@ namespace ILRewriteProfilerHelper
                             break;
                         // Kind 83 covers configurable log methods. The native side says which
                         // argument, from 1 to 4, holds the message.
-                        case 83:
+                        case callouts.CUSTOM_LOG:
 
                             if (tlsData == System.IntPtr.Zero)
                             {
@@ -1234,7 +1234,7 @@ namespace ILRewriteProfilerHelper
                         // Kind 6 starts a new transaction for a method that is not a web entry
                         // point. The native side may ask for a fault at this point, before tlsData
                         // exists.
-                        case 6:
+                        case callouts.CUSTOM_ENTRY:
                             int fpErr = 0;
                             NativeMethods.startFP_BridgeCore(null, strName, "btStr", null, null, null, 0, startTime, ref fpErr);
                             if (fpErr != 0)
@@ -1265,7 +1265,7 @@ namespace ILRewriteProfilerHelper
 
                         // Kind 13 covers RabbitMQ consume and publish. The backend name is parsed
                         // from the text form of the channel object in args0.
-                        case 13:
+                        case callouts.RABBITMQ_CALLOUT:
                             if (strName.StartsWith("RabbitMQ.Client.Impl.ModelBase.BasicConsume("))
                             {
                                 string rabbitMQconObjectConsume = args0.ToString();
@@ -1305,7 +1305,7 @@ namespace ILRewriteProfilerHelper
                         // Kind 100 marks a nested entry point. The thread's tlsData is only pushed
                         // to the native side at the outermost level, while the depth is still
                         // zero.
-                        case 100:
+                        case callouts.MOVENEXT_METHOD:
 
                             if (tlsData == System.IntPtr.Zero)
                             {

@@ -144,10 +144,10 @@ namespace ILRewriteProfilerHelper
              
               if(callout != 0)
               {
-              switch(callout)
+              switch((callouts)callout)
               {
                   // ASP.Net Core 
-                  case 35: // which method it is
+                  case callouts.HTTP_ENTRY: // which method it is
                            // Method names are matched with EndsWith, so a longer prefix or
                            // namespace in front of the same name still matches.
                            if(methodNameStr.EndsWith("Microsoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync"))
@@ -238,7 +238,7 @@ namespace ILRewriteProfilerHelper
                             }
             break;
           
-          case 5:
+          case callouts.ASYNC_CALL:
                  // For HttpWebRequest
                  if(methodNameStr.EndsWith("System.Net.HttpWebRequest.GetRequestStream") || methodNameStr.EndsWith("System.Net.HttpWebRequest.BeginGetRequestStream"))
                  {
@@ -272,7 +272,7 @@ namespace ILRewriteProfilerHelper
                       strspan = Marshal.PtrToStringAnsi(res551);
                  }
                  break;
-          case 3:
+          case callouts.HTTP_CALLOUT:
                  {
                    Type t = args0.GetType();
                
@@ -364,7 +364,7 @@ namespace ILRewriteProfilerHelper
 
                  }
                  break;
-          case 16:  
+          case callouts.REDIS:  
                    if (methodNameStr.EndsWith("StackExchange.Redis.ConnectionMultiplexer.Connect"))
                    {
                         int enableDBBackendNameBridge = NativeMethods.enableDBBackendName_Bidge();
@@ -400,7 +400,7 @@ namespace ILRewriteProfilerHelper
                       strspan = Marshal.PtrToStringAnsi(res11);
                    }
                    break;
-          case 10:
+          case callouts.MSSQL_CALLOUT:
                   if(methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlConnection.Open") || methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlConnection.OpenAsync") || methodNameStr.EndsWith("Microsoft.EntityFrameworkCore.Storage.RelationalConnection.OpenAsync"))
                   {  /* using sqlserver (Microsoft.EntityFrameworkCore.SqlServer) also as design not possible to 
                         hook reader ExecuteReader method so, hooking this function  to get time and pop on exit*/  
@@ -520,7 +520,7 @@ namespace ILRewriteProfilerHelper
                         }
                    }
                    break;
-                  case 15:
+                  case callouts.MONGO_DB:
                    if(methodNameStr.EndsWith("MongoDB.Driver.MongoCollectionBase`1.InsertOneAsync") || methodNameStr.EndsWith("MongoDB.Driver.MongoCollectionBase`1.ReplaceOneAsync") || methodNameStr.EndsWith("MongoDB.Driver.MongoCollectionBase`1.UpdateOneAsync") ||          methodNameStr.EndsWith("MongoDB.Driver.MongoCollectionBase`1.DeleteOneAsync") || methodNameStr.EndsWith("MongoDB.Driver.MongoCollectionBase`1.DeleteManyAsync") || methodNameStr.EndsWith("MongoDB.Driver.MongoCollectionBase`1.UpdateManyAsync"))
                    {    
                         // These Mongo operations are reported with the shared ND_BE_NAME, which is
@@ -529,7 +529,7 @@ namespace ILRewriteProfilerHelper
                         strspan = Marshal.PtrToStringAnsi(res11);
                    }
                    break;
-          case 28:
+          case callouts.ORACLE:
                   if(methodNameStr.EndsWith("System.Data.OracleClient.OracleConnection.Open"))
                   {  
                         int enableDBBackendNameBridge = NativeMethods.enableDBBackendName_Bidge();
@@ -583,12 +583,12 @@ namespace ILRewriteProfilerHelper
                           strspan = Marshal.PtrToStringAnsi(res10);
                   }
                   break;
-          case 83:
+          case callouts.CUSTOM_LOG:
                    // This kind is reported with no backend name and no response code.
                    IntPtr ressC = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                    strspan = Marshal.PtrToStringAnsi(ressC);
                    break;
-          case 6:
+          case callouts.CUSTOM_ENTRY:
                 // The method name itself is sent as the backend. endFP_Bridge is then called, and
                 // its result replaces the span string from the first call.
                 IntPtr ress = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, methodNameStr, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
@@ -596,7 +596,7 @@ namespace ILRewriteProfilerHelper
                 IntPtr ress7 = NativeMethods.endFP_Bridge(tls_data, functionId, 0, val);
                 strspan = Marshal.PtrToStringAnsi(ress7);
                 break;
-          case 13:
+          case callouts.RABBITMQ_CALLOUT:
                   if(methodNameStr.EndsWith("RabbitMQ.Client.Impl.ModelBase.BasicConsume"))
                   { 
                        // The channel's string form is passed to getConnectionStringForMQ to get
@@ -621,12 +621,12 @@ namespace ILRewriteProfilerHelper
                        strspan = Marshal.PtrToStringAnsi(res003);
                   }
                   break;
-          case 4:
+          case callouts.TX_EXIT:
                   // Unlike the web request paths, the TLS data is freed without checking the
                   // helper depth or the end flag.
                   NativeMethods.freeTLSData(tls_data);
                   break;
-          case 100:
+          case callouts.MOVENEXT_METHOD:
                   if(tls_data == IntPtr.Zero)
                   {
                   }

@@ -59,9 +59,9 @@ public partial class ProfilerHelper
            calloutMap[fId] = calloutInfo;
          }
          if(calloutInfo != 0) {
-           switch(calloutInfo) {
+           switch((callouts)calloutInfo) {
              
-             case 35:
+             case callouts.HTTP_ENTRY:
              #region ProcessRequestNoDemandHandler
 	       // One tag covers both the ASP.NET Core hosting entry point and the classic HttpRuntime
 	       // entry point, so the method name prefix picks the branch.
@@ -144,7 +144,7 @@ public partial class ProfilerHelper
               }
              #endregion ProcessRequestNoDemandHandler
              break;
-            case 5:
+            case callouts.ASYNC_CALL:
              #region WebClientHandler
              // The status argument is -1 for these client-side and logging hooks because there is
              // no HTTP status to report at this point.
@@ -167,7 +167,7 @@ public partial class ProfilerHelper
 	     }
 	     #endregion WebClientHandler
             break;
-           case 3: // HttpClientHandler SendAsync.
+           case callouts.HTTP_CALLOUT: // HttpClientHandler SendAsync.
                #region HttpClientTest
                var typeVar = args0.GetType();
                if (typeVar == null)
@@ -226,7 +226,7 @@ public partial class ProfilerHelper
 	      }
 	      #endregion HttpClientTest
 	      break;
-            case 16:
+            case callouts.REDIS:
               #region SystemDataSqlClientSqlCommand
               // The same sync/async rule applies as for HttpClient: a returned Task hands
               // completion reporting to TaskCompletionHandler.
@@ -243,7 +243,7 @@ public partial class ProfilerHelper
 	      NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete1, null, null, starttime, (int)cmdhashResult);
               break;
 	      #endregion SystemDataSqlClientSqlCommand
-	    case 10:
+	    case callouts.MSSQL_CALLOUT:
               #region MicrosoftDataSqlClientSqlCommand
              // The synchronous SqlClient paths always report as complete = 1.
              if(methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader(")||methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader(") || methodName.StartsWith("System.Data.SqlClient.SqlCommand.InternalExecuteNonQuery(")){ 
@@ -264,7 +264,7 @@ public partial class ProfilerHelper
               }
             break;
             #endregion MicrosoftDataSqlClientSqlCommand
-	    case 29:
+	    case callouts.MYSQL_CALLOUT:
               #region MySQL.Data.MySqlClient.MySqlCommand
               // For MySQL, only MySqlConnector's sync ExecuteReader is reported synchronously. The
               // async variants of both MySQL libraries go through the Task path.
@@ -282,7 +282,7 @@ public partial class ProfilerHelper
                }
             break;
             #endregion MySQL.Data.MySqlClient.MySqlCommand
-            case 20:
+            case callouts.PG:
               if(methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReader(")){
 		object cmdhashResult2 =  ((object)args0.GetHashCode());
 		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult2);
@@ -296,21 +296,21 @@ public partial class ProfilerHelper
                   NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete2, null, null, starttime, args0.GetHashCode());
               }
             break;
-	    case 15: //Call OUT for MongoDb callout
+	    case callouts.MONGO_DB: //Call OUT for MongoDb callout
 	     // MongoDB and Cosmos use shared singleton instances. Init sets per-call state and
 	     // endCallout must follow it, so these two calls must stay in this order.
 	     QualatraCalloutMongo mongoInstance = QualatraCalloutMongo.Instance;
 	     mongoInstance.Init(tlsData, fId, 1, backendName, -1, durationTick, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0);
              mongoInstance.endCallout(args0, args1, args2, args3, args4, methodName, returnValue, query);
               break;
-            case 36: //Call OUT for Cosmos  callout
+            case callouts.COSMOS_DB: //Call OUT for Cosmos  callout
 	      QualatraCalloutCosmos cosmosInstance = QualatraCalloutCosmos.Instance;
 	      cosmosInstance.Init(tlsData, fId, 1, backendName, -1, durationTick, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0);
               cosmosInstance.endCallout(args0, args1, args2, args3, args4, methodName, returnValue, query);
               break;
 	    // The prefix selects between the two Oracle client libraries. Both sync paths report
 	    // complete = 1 keyed by the command hash.
-	    case 28: //OracleClient under "System.Data.OracleClient.OracleCommand" and Oracle.ManagedDataAccess.Client uses "Oracle.ManagedDataAccess.Client.OracleCommand"
+	    case callouts.ORACLE: //OracleClient under "System.Data.OracleClient.OracleCommand" and Oracle.ManagedDataAccess.Client uses "Oracle.ManagedDataAccess.Client.OracleCommand"
 	      if(methodName.StartsWith("System.Data.OracleClient.OracleCommand.ExecuteReader(") || methodName.StartsWith("System.Data.OracleClient.OracleCommand.ExecuteNonQueryInternal(")){
 	      object cmdhashResult4 = args0.GetHashCode();
 	      IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult4);
@@ -332,12 +332,12 @@ public partial class ProfilerHelper
 	      }
 	    break;
 	    // Tag 83 is handled on exit by doing nothing.
-	    case 83: //tagvalue is 83 jdbcConnect
+	    case callouts.CUSTOM_LOG: //tagvalue is 83 jdbcConnect
 	      #region JdbcConnectionConnect
 	      break;
 	      #endregion JdbcConnectionConnect
             #region RabbitMQConsumeAndPublish
-	    case 6: //only endfp
+	    case callouts.CUSTOM_ENTRY: //only endfp
               // For tag 6 the method name goes in the backend-name slot, and the exit is reported
               // first. endFP_Bridge is then called to close the flow for this function.
               IntPtr ptr1 = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, methodName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0);
@@ -346,7 +346,7 @@ public partial class ProfilerHelper
               strspan = Marshal.PtrToStringAnsi(ptr2);
 
             break;
-	    case 13:
+	    case callouts.RABBITMQ_CALLOUT:
 	      if(methodName.StartsWith("RabbitMQ.Client.Impl.ModelBase.BasicConsume(")) {
 	      // The exchange value is read from args1 here and from args2 for BasicPublish, matching
 	      // each method's parameter position. ToString throws if the argument is null, and the
@@ -362,12 +362,12 @@ public partial class ProfilerHelper
               }
               break;
             #endregion RabbitMQConsumeAndPublish
-	    case 4://TlsData free
+	    case callouts.TX_EXIT://TlsData free
 	      // For tag 4, tlsData is released unconditionally on exit, without the helper-depth check
 	      // used by the request handlers.
 	      NativeMethods.freeTLSData(tlsData);
 	      break;
-	    case 100:
+	    case callouts.MOVENEXT_METHOD:
               #region RPCJavaAPI
 	      // This check never succeeds here, because the method already returned when tlsData was
 	      // zero.
