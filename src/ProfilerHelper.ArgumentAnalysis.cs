@@ -114,7 +114,7 @@ namespace ILRewriteProfilerHelper
         // symbols are present.
         StackTrace st = new StackTrace(ex, true);
         int line_no = st.GetFrame(0).GetFileLineNumber();
-        Log(0, $"Exception Occurred: for thread id: [{Thread.CurrentThread.ManagedThreadId.ToString()}] Exception: [{ex.Message}---line no={line_no}");
+        Log(ConstantParams.ERROR, $"Exception Occurred: for thread id: [{Thread.CurrentThread.ManagedThreadId.ToString()}] Exception: [{ex.Message}---line no={line_no}");
         return null;
       }
     }
@@ -240,7 +240,7 @@ namespace ILRewriteProfilerHelper
     {
       if (args0 == null)
       {
-        Log(1, $"Input argument 'arg0' is null, Returning null.");
+        Log(ConstantParams.WARNING, $"Input argument 'arg0' is null, Returning null.");
         return null;
       }
 
@@ -261,7 +261,7 @@ namespace ILRewriteProfilerHelper
 
           if (value == null)
           {
-            Log(1, $"Configuration value is null, Returning null.");
+            Log(ConstantParams.WARNING, $"Configuration value is null, Returning null.");
             return null;
           }
 
@@ -282,7 +282,7 @@ namespace ILRewriteProfilerHelper
       }
       catch (Exception ex)
       {
-        Log(0, $"Failed to get Redis backendName Exception: {ex.Message}");
+        Log(ConstantParams.ERROR, $"Failed to get Redis backendName Exception: {ex.Message}");
       }
 
       return backendname;
@@ -349,7 +349,7 @@ namespace ILRewriteProfilerHelper
         if (rootCause == null)
         {
           rootCause = "Root cause not found";
-          Log(1, $"Root cause not found");
+          Log(ConstantParams.WARNING, $"Root cause not found");
         }
 
         // Get the StackTrace object using reflection
@@ -364,7 +364,7 @@ namespace ILRewriteProfilerHelper
         // dropped.
         if (frame == null)
         {
-          Log(1, $"No stack frame info available");
+          Log(ConstantParams.WARNING, $"No stack frame info available");
           return;
         }
 
@@ -392,7 +392,7 @@ namespace ILRewriteProfilerHelper
       }
       catch (Exception ex)
       {
-        Log(0, $"Failed to capture exception {ex.Message}");
+        Log(ConstantParams.ERROR, $"Failed to capture exception {ex.Message}");
       }
     }
     #endregion End Function
@@ -498,7 +498,7 @@ namespace ILRewriteProfilerHelper
         int? lineNumber = new StackTrace(ex, true)
                             .GetFrame(0)?.GetFileLineNumber();
 
-        Log(0,
+        Log(ConstantParams.ERROR,
             $"Exception in [{functionName}] thread [{Thread.CurrentThread.ManagedThreadId}] " +
             $"Exception: {ex.Message} --- line no={lineNumber}");
 

@@ -51,7 +51,7 @@ namespace ILRewriteProfilerHelper
         catch (Exception e)
         {
           int lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-          Log(0, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception: [" + e.Message + "---line no=" + lineNum.ToString());
+          Log(ConstantParams.ERROR, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception: [" + e.Message + "---line no=" + lineNum.ToString());
         }
       }
       [System.Security.SecuritySafeCritical]
@@ -94,7 +94,7 @@ namespace ILRewriteProfilerHelper
         catch (Exception e)
         {
           int lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-          Log(0, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + lineNum.ToString());
+          Log(ConstantParams.ERROR, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + lineNum.ToString());
           return v_tlsData;
         }
         return v_tlsData;
@@ -294,11 +294,11 @@ namespace ILRewriteProfilerHelper
         {
              HavocException  havocEx = e as HavocException;
              if(havocEx != null){
-               Log(1,"HavocException Message = " + e.Message);
+               Log(ConstantParams.WARNING,"HavocException Message = " + e.Message);
                throw havocEx;
              }
 
-             Log(1,"Exception Message = " + e.Message);
+             Log(ConstantParams.WARNING,"Exception Message = " + e.Message);
              int lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
           // The pointer is also put into the logical call context so that async continuations can
           // reach it, even on failure, where it may be zero.
@@ -328,8 +328,8 @@ namespace ILRewriteProfilerHelper
         catch (Exception ex)
         {
                 int lineNum = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
-          Log(0, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] " + p_MethodName + " " + ex.Message + "---line no=" + lineNum.ToString());
-          Log(0, "Exception stackTrace " + ex.StackTrace);
+          Log(ConstantParams.ERROR, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] " + p_MethodName + " " + ex.Message + "---line no=" + lineNum.ToString());
+          Log(ConstantParams.ERROR, "Exception stackTrace " + ex.StackTrace);
         }
       }
       public static void reduceHelperDepth()
@@ -355,7 +355,7 @@ namespace ILRewriteProfilerHelper
               catch (Exception e)
               {
                 int lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                Log(0, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + lineNum.ToString());
+                Log(ConstantParams.ERROR, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + lineNum.ToString());
               }
       }
       public static void setTlsData(IntPtr tlsData)
@@ -367,7 +367,7 @@ namespace ILRewriteProfilerHelper
         catch (Exception e)
         {
           int lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-          Log(0, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception: [" + e.Message + "---line no=" + lineNum.ToString());
+          Log(ConstantParams.ERROR, "Exception Occurred: for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception: [" + e.Message + "---line no=" + lineNum.ToString());
         }
       }
     }
@@ -585,17 +585,17 @@ namespace ILRewriteProfilerHelper
     {
         public static Action<object?> DefaultOnSuccess { get; set; } = result =>
         {
-            ProfilerHelper.Log(1, $"Success: {result}");
+            ProfilerHelper.Log(ConstantParams.WARNING, $"Success: {result}");
         };
 
         public static Action<Exception> DefaultOnError { get; set; } = ex =>
         {
-            ProfilerHelper.Log(0, $"Error: {ex.Message}");
+            ProfilerHelper.Log(ConstantParams.ERROR, $"Error: {ex.Message}");
         };
 
         public static Action DefaultOnComplete { get; set; } = () =>
         {
-            ProfilerHelper.Log(1, "Completed.");
+            ProfilerHelper.Log(ConstantParams.WARNING, "Completed.");
         };
         public static void OnSuccess(IntPtr tlsData, ulong finfo,string backendName,ulong threadID,string DBQueryParam,long methodStartTime,int hashCode,long duration, object? result, string query)
         {   

@@ -96,12 +96,12 @@ namespace ILRewriteProfilerHelper
                                 // branch does not check the thread's current tlsData first.
                                 if (MName.EndsWith("Microsoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync"))
                                 {
-                                    Log(0, "For method: [" + MName + "] callOut: [" + callOut.ToString("X") + "] tlsData: [" + tlsData.ToString("X") + "]");
+                                    Log(ConstantParams.ERROR, "For method: [" + MName + "] callOut: [" + callOut.ToString("X") + "] tlsData: [" + tlsData.ToString("X") + "]");
 
                                     Type type = args1.GetType();
                                     if (type == null)
                                     {
-                                        Log(1, "The type object is null");
+                                        Log(ConstantParams.WARNING, "The type object is null");
                                         break;
                                     }
 
@@ -112,7 +112,7 @@ namespace ILRewriteProfilerHelper
 
                                     if (httpContext == null)
                                     {
-                                       Log(1, "HttpContext is passed null for ProcessRequestNotificationPrivate");
+                                       Log(ConstantParams.WARNING, "HttpContext is passed null for ProcessRequestNotificationPrivate");
                                        break;
                                     }
 
@@ -190,7 +190,7 @@ namespace ILRewriteProfilerHelper
                                     Object threadpoolCallBackObject = args0;
                                     if (threadpoolCallBackObject == null)
                                     {
-                                        Log(1, "AsyncOP QueueUserWorkItemHelper Enqueue- QueueUserWorkItemCallBack object passed null");
+                                        Log(ConstantParams.WARNING, "AsyncOP QueueUserWorkItemHelper Enqueue- QueueUserWorkItemCallBack object passed null");
                                         break;
                                     }
                                     // The key is the object's hash code, not the object itself.
@@ -218,7 +218,7 @@ namespace ILRewriteProfilerHelper
                                     Object threadpoolCallBackObject = args0;
                                     if (threadpoolCallBackObject == null)
                                     {
-                                        Log(1, "AsyncOP ExecuteWorkItem- 0th argument passed null");
+                                        Log(ConstantParams.WARNING, "AsyncOP ExecuteWorkItem- 0th argument passed null");
                                         break;
                                     }
                                     long objectHash = threadpoolCallBackObject.GetHashCode();
@@ -264,7 +264,7 @@ namespace ILRewriteProfilerHelper
                                     Object objCallBack = args1;
                                     if (objCallBack == null)
                                     {
-                                        Log(1, "AsyncOP [" + MName + "] 1st argument passed null");
+                                        Log(ConstantParams.WARNING, "AsyncOP [" + MName + "] 1st argument passed null");
                                         break;
                                     }
                                     long objectHash = objCallBack.GetHashCode();
@@ -287,7 +287,7 @@ namespace ILRewriteProfilerHelper
                                      Object asyncResult = args0;
                                      if (asyncResult == null)
                                      {
-                                         Log(1, "AsyncOP [" + MName + "] 0th argument passed null for thread id: [" + Thread.CurrentThread.ManagedThreadId + "]");
+                                         Log(ConstantParams.WARNING, "AsyncOP [" + MName + "] 0th argument passed null for thread id: [" + Thread.CurrentThread.ManagedThreadId + "]");
                                       break;
                                      }
                                        long objectHash = asyncResult.GetHashCode();
@@ -395,7 +395,7 @@ namespace ILRewriteProfilerHelper
                                         Object exception = args1;
                                         if (exception == null)
                                         {
-                                            Log(1, "Enter:Exception instance is passed null");
+                                            Log(ConstantParams.WARNING, "Enter:Exception instance is passed null");
                                             break;
                                         }
                                         // The type-name check comes before the cast. Objects whose
@@ -466,7 +466,7 @@ namespace ILRewriteProfilerHelper
                                     HttpContext httpContext = (HttpContext)args1.GetType().GetProperty("HttpContext").GetValue(args1, null);
                                     if (httpContext == null)
                                     {
-                                        Log(1, "FinishPipeline: context null for method:" + MName);
+                                        Log(ConstantParams.WARNING, "FinishPipeline: context null for method:" + MName);
                                         break;
                                     }
 
@@ -534,7 +534,7 @@ namespace ILRewriteProfilerHelper
                                     catch (Exception ex)
                                     {
                                         int line_number = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
-                                        Log(0, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception in httpReqRespFlagSlot: " + ex.Message + "---line no=" + line_number);
+                                        Log(ConstantParams.ERROR, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception in httpReqRespFlagSlot: " + ex.Message + "---line no=" + line_number);
                                     }
 
                                    // The span carries the real response status, not -1, whenever a
@@ -605,7 +605,7 @@ namespace ILRewriteProfilerHelper
                                    string stacktrace = Environment.StackTrace;
                                    if (ILRewriteProfilerHelper.Native.NativeMethods.SendStackTraceData(stacktrace) == true)
                                    {
-                                        Log(1, "StackTrace dumped:\n" + stacktrace);
+                                        Log(ConstantParams.WARNING, "StackTrace dumped:\n" + stacktrace);
 
                                    }
                                 }
@@ -616,7 +616,7 @@ namespace ILRewriteProfilerHelper
                                    Type type = args0.GetType();
                                    if (type == null)
                                    {
-                                      Log(1, "Type of args[0] returned as null so breaking.");
+                                      Log(ConstantParams.WARNING, "Type of args[0] returned as null so breaking.");
                                       break;
                                    }
                                    bool validType = false;
@@ -637,7 +637,7 @@ namespace ILRewriteProfilerHelper
 			                            HttpRequestMessage request = (HttpRequestMessage)args1;
 			                            if (request == null)
 			                            {
-				                            Log(0, "Enter:HttpRequestMessage passed null");
+				                            Log(ConstantParams.ERROR, "Enter:HttpRequestMessage passed null");
 				                            break;
 			                            }
 
@@ -662,7 +662,7 @@ namespace ILRewriteProfilerHelper
 				                            IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, backendNameForHttpClient);
 				                            if (headerToSend == IntPtr.Zero)
 				                            {
-					                            Log(2, "getCallOutInfoHeader returned null for method: " + MName);
+					                            Log(ConstantParams.DEBUG_TRACE, "getCallOutInfoHeader returned null for method: " + MName);
 				                            }
 				                            else
 				                            {
@@ -714,7 +714,7 @@ namespace ILRewriteProfilerHelper
 
 				                        if (headerToSend == IntPtr.Zero)
 				                        {
-					                        Log(2, "getCallOutInfoHeader returned null for method: " + MName); ///For DBCalls - URL is empty so we can't figure out a good backend name for remote end point
+					                        Log(ConstantParams.DEBUG_TRACE, "getCallOutInfoHeader returned null for method: " + MName); ///For DBCalls - URL is empty so we can't figure out a good backend name for remote end point
 				                        }
 				                        else
 				                        {
@@ -731,7 +731,7 @@ namespace ILRewriteProfilerHelper
 
 				                        strspan = Marshal.PtrToStringAnsi(spanPtr);          
 
-						                Log(0, "Before calling grtpropogationheader function --strspan sendtondc "+strspan);
+						                Log(ConstantParams.ERROR, "Before calling grtpropogationheader function --strspan sendtondc "+strspan);
 					                    // The propagation header is read after the span is sent,
 					                    // from the same request object in args0.
 					                    getpropogationheader(args0, tlsData);
@@ -751,7 +751,7 @@ namespace ILRewriteProfilerHelper
                                    string stacktrace = Environment.StackTrace;
                                     if (ILRewriteProfilerHelper.Native.NativeMethods.SendStackTraceData(stacktrace) == true)
                                    {
-                                        Log(1, "StackTrace dumped:\n" + stacktrace);
+                                        Log(ConstantParams.WARNING, "StackTrace dumped:\n" + stacktrace);
 
                                    }
                                 }
@@ -773,7 +773,7 @@ namespace ILRewriteProfilerHelper
                                    string instance = (string)args1;
                                    if (type == null)
                                    {
-                                      Log(0, "Enter:RedisCache object is passed null ");
+                                      Log(ConstantParams.ERROR, "Enter:RedisCache object is passed null ");
                                       break;
                                    }
 
@@ -808,7 +808,7 @@ namespace ILRewriteProfilerHelper
                                    string stacktrace = Environment.StackTrace;
                                     if (ILRewriteProfilerHelper.Native.NativeMethods.SendStackTraceData(stacktrace) == true)
                                    {
-                                        Log(1, "StackTrace dumped:\n" + stacktrace);
+                                        Log(ConstantParams.WARNING, "StackTrace dumped:\n" + stacktrace);
 
                                    }
                                 }
@@ -839,7 +839,7 @@ namespace ILRewriteProfilerHelper
                                       
                                       if (type == null)
                                       {
-                                         Log(0, "Enter:RedisCache object is passed null ");
+                                         Log(ConstantParams.ERROR, "Enter:RedisCache object is passed null ");
                                          break;
                                       }
                                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 1, ND_BE_NAME, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, burnTime, keyHash);
@@ -853,7 +853,7 @@ namespace ILRewriteProfilerHelper
                                         Type type = args0.GetType();
                                         if (type == null)
                                         {
-                                            Log(1, "Enter:ExecuteQuery instance is passed null for System.Data.SqlClient");
+                                            Log(ConstantParams.WARNING, "Enter:ExecuteQuery instance is passed null for System.Data.SqlClient");
                                             break;
                                         }
                                         // CommandText is read by reflection, so any command type
@@ -872,7 +872,7 @@ namespace ILRewriteProfilerHelper
                                     catch (Exception sqlParamExcp)
                                     {
                                         int line_number = new StackTrace(sqlParamExcp, true).GetFrame(0).GetFileLineNumber();
-                                        Log(1, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + sqlParamExcp.Message + "---line no=" + line_number);
+                                        Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + sqlParamExcp.Message + "---line no=" + line_number);
                                     }
 
                                     //for ExecuteQueryString length limit of 2048 characters
@@ -897,7 +897,7 @@ namespace ILRewriteProfilerHelper
 
                                     if (ILRewriteProfilerHelper.Native.NativeMethods.SendStackTraceData(stacktrace) == true)
                                    {
-                                        Log(1, "StackTrace dumped:\n" + stacktrace);
+                                        Log(ConstantParams.WARNING, "StackTrace dumped:\n" + stacktrace);
 
                                    }
                                 }
@@ -911,7 +911,7 @@ namespace ILRewriteProfilerHelper
 			                         Type type = args0.GetType();
                                      if (type == null)
                                      {
-                                        Log(1, "instance is passed null for ["+MName+ "]");
+                                        Log(ConstantParams.WARNING, "instance is passed null for ["+MName+ "]");
                                         break;
                                      }
 
@@ -920,13 +920,13 @@ namespace ILRewriteProfilerHelper
 			                         var collectionNamespace = type.GetProperty("CollectionNamespace").GetValue(args0, null); //collectionNamespace object
                                      if (collectionNamespace == null)
                                      {
-                                        Log(1, "collectionNamespace is passed null for ["+ MName + "]");
+                                        Log(ConstantParams.WARNING, "collectionNamespace is passed null for ["+ MName + "]");
                                         break;
                                      }
 			
                                      String collection = (string)collectionNamespace.GetType().GetProperty("FullName").GetValue(collectionNamespace, null);
 			                         
-                                    Log(1, "inside mgdentered: collection: " + collection);
+                                    Log(ConstantParams.WARNING, "inside mgdentered: collection: " + collection);
 
 			                         // The operation suffix is added to the collection's full
 			                         // name. For example, "shop.orders" from InsertOneAsync
@@ -967,7 +967,7 @@ namespace ILRewriteProfilerHelper
 
                                     if (ILRewriteProfilerHelper.Native.NativeMethods.SendStackTraceData(stacktrace) == true)
                                    {
-                                        Log(1, "StackTrace dumped:\n" + stacktrace);
+                                        Log(ConstantParams.WARNING, "StackTrace dumped:\n" + stacktrace);
 
                                    }
                                 }
@@ -985,7 +985,7 @@ namespace ILRewriteProfilerHelper
                                         Type type = args0.GetType();
                                         if (type == null)
                                         {
-                                            Log(0, "Enter:OracleConnection instance is passed null for ["+ MName +"]");
+                                            Log(ConstantParams.ERROR, "Enter:OracleConnection instance is passed null for ["+ MName +"]");
                                             break;
                                         }
                                         String squery = (string)type.GetProperty("CommandText").GetValue(args0, null); 
@@ -1008,7 +1008,7 @@ namespace ILRewriteProfilerHelper
                                         Type type = args0.GetType();
                                         if (type == null)
                                         {
-                                            Log(0, "Enter:ExecuteQuery instance is passed null for System.Data.SqlClient");
+                                            Log(ConstantParams.ERROR, "Enter:ExecuteQuery instance is passed null for System.Data.SqlClient");
                                             break;
                                         }
                                         String squery = (string)type.GetProperty("CommandText").GetValue(args0, null);
@@ -1023,7 +1023,7 @@ namespace ILRewriteProfilerHelper
                                         catch (Exception oracleParamExcp)
                                         {
                                             int line_number = new StackTrace(oracleParamExcp, true).GetFrame(0).GetFileLineNumber();
-                                            Log(0, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + oracleParamExcp.Message + "---line no=" + line_number);
+                                            Log(ConstantParams.ERROR, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + oracleParamExcp.Message + "---line no=" + line_number);
                                         }
 
                                         //for ExecuteQueryString length limit of 2048 characters
@@ -1092,7 +1092,7 @@ namespace ILRewriteProfilerHelper
                                     }
                                     else if (argPosition > 5 || argPosition <= 0)
                                     {
-                                        Log(0, "Position of argument in method is greater than 4 or equal to 0 and currently we do not handle for these cases.");
+                                        Log(ConstantParams.ERROR, "Position of argument in method is greater than 4 or equal to 0 and currently we do not handle for these cases.");
                                     }
 
                                     if (!string.IsNullOrEmpty(logMessage))
@@ -1106,7 +1106,7 @@ namespace ILRewriteProfilerHelper
                                 catch (Exception customLogExcp)
                                 {
                                     int line_number = new StackTrace(customLogExcp, true).GetFrame(0).GetFileLineNumber();
-                                    Log(0, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + customLogExcp.Message + "---line no=" + line_number);
+                                    Log(ConstantParams.ERROR, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + customLogExcp.Message + "---line no=" + line_number);
                                 }
 
                                 // This second span, which carries the method name, is sent even
@@ -1223,7 +1223,7 @@ namespace ILRewriteProfilerHelper
                         {
                             // This only logs and sends nothing. The thread has no request context.
                             String stackTrace = Environment.StackTrace;
-                           Log(1, "StackTrace dumped:\n" + stackTrace);
+                           Log(ConstantParams.WARNING, "StackTrace dumped:\n" + stackTrace);
 
                         }
                         // Thread level tagging is not done so we cant do anything at this moment
@@ -1231,7 +1231,7 @@ namespace ILRewriteProfilerHelper
                     }
                     else
                     {
-                        Log(1, "HERE tlsdata:" + tlsData);
+                        Log(ConstantParams.WARNING, "HERE tlsdata:" + tlsData);
                         IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
 
                         strspan = Marshal.PtrToStringAnsi(spanPtr);
@@ -1245,7 +1245,7 @@ namespace ILRewriteProfilerHelper
                 // helper. A thrown exception always has at least one frame, so GetFrame(0) is not
                 // null.
                 int line_number = new StackTrace(exp, true).GetFrame(0).GetFileLineNumber();
-                Log(0, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + exp.Message + "---line no=" + line_number);
+                Log(ConstantParams.ERROR, "Exception Occurred: For method: [" + MName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + exp.Message + "---line no=" + line_number);
             }
         }
     }

@@ -162,7 +162,7 @@ namespace ILRewriteProfilerHelper
                                        HttpContext httpContext2 = args1?.GetType().GetProperty("HttpContext")?.GetValue(args1, null) as HttpContext;
                                        if (httpContext2 == null)
                                        {
-                                         Log(1, "Leave:HttpContext is passed null for method: [" + methodNameStr + "]");
+                                         Log(ConstantParams.WARNING, "Leave:HttpContext is passed null for method: [" + methodNameStr + "]");
                                        }
                                        else
                                        {
@@ -180,7 +180,7 @@ namespace ILRewriteProfilerHelper
                                        }
                                        catch(Exception e)
                                        {
-                                          Log(1, "Leave:currentNotification for method: [" + methodNameStr + "]");
+                                          Log(ConstantParams.WARNING, "Leave:currentNotification for method: [" + methodNameStr + "]");
                                        }
 
                                        try
@@ -208,7 +208,7 @@ namespace ILRewriteProfilerHelper
                                    }
                                    catch(Exception e)
                                    {
-                                       Log(1, "Leave:Exception for method: [" + methodNameStr + "] " + e.Message);
+                                       Log(ConstantParams.WARNING, "Leave:Exception for method: [" + methodNameStr + "] " + e.Message);
                                    }
                               
                                return;
@@ -278,7 +278,7 @@ namespace ILRewriteProfilerHelper
                
                    if(t == null)
                    {
-                     Log(1,"Type of args[0] returned as null so breaking.");
+                     Log(ConstantParams.WARNING,"Type of args[0] returned as null so breaking.");
                      break;
                    }
                    
@@ -301,7 +301,7 @@ namespace ILRewriteProfilerHelper
 
                          if(req17 == null)
                          {
-                           Log(0, "Enter:HttpClient instance is passed null");
+                           Log(ConstantParams.ERROR, "Enter:HttpClient instance is passed null");
                            break;
                          }
 
@@ -342,7 +342,7 @@ namespace ILRewriteProfilerHelper
                          HttpWebRequest req18 = (HttpWebRequest)args0;
                          if(req18 == null)
                          {
-                             Log(1, "Leave:HttpWebRequest instance is passed null for System.Net.HttpWebRequest.GetResponse");
+                             Log(ConstantParams.WARNING, "Leave:HttpWebRequest instance is passed null for System.Net.HttpWebRequest.GetResponse");
                             break;
                          }
                         int configBackendName15 = get_configBackendName();
@@ -374,7 +374,7 @@ namespace ILRewriteProfilerHelper
                           Type t = args0.GetType();
                           if(t == null)
                           {
-                              Log(1,"Enter:RedisCache  instance is passed null ");
+                              Log(ConstantParams.WARNING,"Enter:RedisCache  instance is passed null ");
                               break;
                           }
                           // The connection description is split on ':' and only the host part is
@@ -411,7 +411,7 @@ namespace ILRewriteProfilerHelper
                           Type t = args0.GetType();
                           if(t == null)
                           {
-                              Log(1,"Enter:SqlConnection instance is passed null for [" + methodNameStr + "]");
+                              Log(ConstantParams.WARNING,"Enter:SqlConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }
                                            
@@ -419,7 +419,7 @@ namespace ILRewriteProfilerHelper
                           // ConnectionString property, the call throws and the outer catch logs
                           // it.
                           string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
-                          Log(1,"ConnectionString read for: " + methodNameStr);
+                          Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
                           // The returned name is not used in this method.
                           String be_name12 = getBackendNameForSql(connStr03);
                         }
@@ -434,7 +434,7 @@ namespace ILRewriteProfilerHelper
                           Type t = args0.GetType();
                           if(t == null)
                           {
-                              Log(1,"Exit :BasicGet instance is passed null ");
+                              Log(ConstantParams.WARNING,"Exit :BasicGet instance is passed null ");
                               break;
                           }
                           // A single space is sent as the backend name, not an empty string.
@@ -443,28 +443,28 @@ namespace ILRewriteProfilerHelper
                   }
                   else if(methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlConnection.OpenAsync"))
                   {  
-                        Log(1,"OpenAsync Enter:SqlConnection instance is passed  for [" + methodNameStr + "]");
+                        Log(ConstantParams.WARNING,"OpenAsync Enter:SqlConnection instance is passed  for [" + methodNameStr + "]");
                         int enableDBBackendNameBridge = NativeMethods.enableDBBackendName_Bidge();
                         if(enableDBBackendNameBridge == 1) // For sql connections        
                         {
-                          Log(1,"OpenAsync Get enableDBBackendName_Bidge = 1 : ");
+                          Log(ConstantParams.WARNING,"OpenAsync Get enableDBBackendName_Bidge = 1 : ");
                           //argcheck for the sqlConnection
                           Type t = args0.GetType();
                                          
                           if(t == null)
                           {
-                              Log(1,"OpenAsync Get Enter:SqlConnection instance is passed null for [" + methodNameStr + "]");
+                              Log(ConstantParams.WARNING,"OpenAsync Get Enter:SqlConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }
                           string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
-                          Log(1,"ConnectionString read for: " + methodNameStr);
+                          Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
                           String be_name12 = getBackendNameForSql(connStr03);
-                          Log(1,"OpenAsync Get: MgdExited64 BackendName after tokenize " + be_name12);
+                          Log(ConstantParams.WARNING,"OpenAsync Get: MgdExited64 BackendName after tokenize " + be_name12);
 
                         }
                         else
                         {
-                           Log(1," OpenAsync Get ND_BE_NAME  ");
+                           Log(ConstantParams.WARNING," OpenAsync Get ND_BE_NAME  ");
                            ND_BE_NAME = "";
                         }
                   }
@@ -481,9 +481,9 @@ namespace ILRewriteProfilerHelper
                               break;
                           }
                           string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
-                          Log(1,"ConnectionString read for: " + methodNameStr);
+                          Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
                           String be_name12 = getBackendNameForSql(connStr03);
-                          Log(1,"OpenAsync Get: MgdExited64 BackendName after tokenize " + be_name12);
+                          Log(ConstantParams.WARNING,"OpenAsync Get: MgdExited64 BackendName after tokenize " + be_name12);
 
                         }
                         else
@@ -510,7 +510,7 @@ namespace ILRewriteProfilerHelper
                         string strGetValue = getBytes == null ? null : System.Text.Encoding.UTF8.GetString(getBytes);
                         if (t2 == null)
                         {
-                             Log(0, "Enter:RedisCache object is passed null ");
+                             Log(ConstantParams.ERROR, "Enter:RedisCache object is passed null ");
                              break;
                         }
                         else
@@ -539,11 +539,11 @@ namespace ILRewriteProfilerHelper
                           Type t = args0.GetType();                  
                           if(t == null)
                           {
-                              Log(0,"Enter:OracleConnection instance is passed null for [" + methodNameStr + "]");
+                              Log(ConstantParams.ERROR,"Enter:OracleConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }                                
                           string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
-                          Log(1,"ConnectionString read for: " + methodNameStr);
+                          Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
                           String be_name12 = getBackendNameForOracle(connStr03);
                         }
                         else
@@ -565,11 +565,11 @@ namespace ILRewriteProfilerHelper
                           Type t = args0.GetType();                  
                           if(t == null)
                           {
-                              Log(0,"Enter:OracleConnection instance is passed null for [" + methodNameStr + "]");
+                              Log(ConstantParams.ERROR,"Enter:OracleConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }                                
                           string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
-                          Log(1,"ConnectionString read for: " + methodNameStr);
+                          Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
                           String be_name12 = getBackendNameForOracle(connStr03);
                         }
                         else
@@ -658,7 +658,7 @@ namespace ILRewriteProfilerHelper
            // Frame 0 is where the exception was thrown. The line number is 0 when no symbol data
            // is available.
            int lineNo3 = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-           Log(1, "Exception Occurred: For method: [" + methodNameStr + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception in : " + e.Message + "---line no=" + lineNo3);
+           Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + methodNameStr + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception in : " + e.Message + "---line no=" + lineNo3);
      }
     }
   }

@@ -74,7 +74,7 @@ public partial class ProfilerHelper
 	    var httpContext = args1?.GetType().GetProperty("HttpContext")?.GetValue(args1, null) as HttpContext;
 	    if(httpContext == null)
 	    {
-               Log(1, "Leave:HttpContext is passed null for method: [" + methodName + "]");
+               Log(ConstantParams.WARNING, "Leave:HttpContext is passed null for method: [" + methodName + "]");
             }
             else
             {
@@ -93,7 +93,7 @@ public partial class ProfilerHelper
                     StackTrace T = new StackTrace(e,true);
                     int line1 = T.GetFrame(0).GetFileLineNumber();
                     int line = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                    Log(1, "Leave:currentNotification for method: [" + methodName + "]");
+                    Log(ConstantParams.WARNING, "Leave:currentNotification for method: [" + methodName + "]");
 		 }
 		 //fromrequestbridge
 	        try{
@@ -118,7 +118,7 @@ public partial class ProfilerHelper
                StackTrace T = new StackTrace(e,true);
                int line1 = T.GetFrame(0).GetFileLineNumber();
                int line = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-               Log(1, "Leave:Exception for method: [" + methodName + "] " + e.Message + "---line no=" + line);
+               Log(ConstantParams.WARNING, "Leave:Exception for method: [" + methodName + "] " + e.Message + "---line no=" + line);
             }
             }else if(methodName.StartsWith("System.Web.HttpRuntime.ProcessRequestNoDemand(")){
                         int elapsedTime = 0;
@@ -172,7 +172,7 @@ public partial class ProfilerHelper
                var typeVar = args0.GetType();
                if (typeVar == null)
                {
-                    Log(1,"Type of args[0] returned as null so breaking.");
+                    Log(ConstantParams.WARNING,"Type of args[0] returned as null so breaking.");
                   break;
                }
                bool isHttpClientRequest = false;
@@ -188,7 +188,7 @@ public partial class ProfilerHelper
 		  HttpRequestMessage request = (HttpRequestMessage)args1;
 		  if (request == null)
 		  {
-                     Log(0,"Enter:HttpClient instance is passed null");
+                     Log(ConstantParams.ERROR,"Enter:HttpClient instance is passed null");
 		     break;
 	          }
 		  // complete = 1 means the call finished synchronously. When a Task is returned,
@@ -209,7 +209,7 @@ public partial class ProfilerHelper
                     var hwr = (HttpWebRequest)args0;
                     if(hwr == null)
 		    {
-	  	      Log(1, "Leave:HttpWebRequest instance is passed null for System.Net.HttpWebRequest.GetResponse");
+	  	      Log(ConstantParams.WARNING, "Leave:HttpWebRequest instance is passed null for System.Net.HttpWebRequest.GetResponse");
 		      break;
 		    }
 		    int first_entry_flag = 0;
@@ -399,7 +399,7 @@ public partial class ProfilerHelper
         // Any exception from reflection, casts or native calls is logged with the method name and
         // thread id and then swallowed, so the instrumented method's return is never affected.
         int line2 = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-        Log(1, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception in : " + e.Message + "---line no=" + line2);
+        Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception in : " + e.Message + "---line no=" + line2);
 
       }
     }

@@ -222,11 +222,11 @@ namespace ILRewriteProfilerHelper
             // If Havoc Exception occur then rethrow it so that application can see it.
             if (havocException != null)
             {
-                Log(1, "HavocException Message = " + exception.Message);
+                Log(ConstantParams.WARNING, "HavocException Message = " + exception.Message);
                 // Rethrowing with "throw havocException" resets the stack trace to this method.
                 throw havocException;
             }
-            Log(1, "Exception Message = " + exception.Message);
+            Log(ConstantParams.WARNING, "Exception Message = " + exception.Message);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -300,7 +300,7 @@ namespace ILRewriteProfilerHelper
                         Type type = args1.GetType();
                         if (type == null)
                         {
-                            Log(1, "The type object is null");
+                            Log(ConstantParams.WARNING, "The type object is null");
                             break;
                         }
                         // System.Web's context holds its headers in Request.Headers, a
@@ -379,7 +379,7 @@ namespace ILRewriteProfilerHelper
                 // GetFileLineNumber returns 0 when no symbol file is available. Frame 0 is the
                 // frame that threw.
                 int lineNo = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
-                Log(0, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] " + p_MethodName + " - " + ex.Message + "---line no=" + lineNo);
+                Log(ConstantParams.ERROR, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] " + p_MethodName + " - " + ex.Message + "---line no=" + lineNo);
                 // On failure, whatever pointer was found before the exception is returned, which
                 // may be IntPtr.Zero.
                 return v_tlsData;
@@ -440,13 +440,13 @@ namespace ILRewriteProfilerHelper
             {
                 if (hreq == null || hreq.RequestUri == null)
                 {
-                    Log(0, "hreq or hreq.RequestUri null");
+                    Log(ConstantParams.ERROR, "hreq or hreq.RequestUri null");
                     return "http|NA|NA|NA";
                 }
                 string urlstring = hreq.RequestUri.OriginalString;
                 if (urlstring == null)
                 {
-                    Log(0, "urlstring is null");
+                    Log(ConstantParams.ERROR, "urlstring is null");
                     return "http|NA|NA|NA";
                 }
                 String backend_name = "";
@@ -519,7 +519,7 @@ namespace ILRewriteProfilerHelper
             }
             catch (Exception ex)
             {
-                Log(0, "Exception Log Message = " + ex.Message);
+                Log(ConstantParams.ERROR, "Exception Log Message = " + ex.Message);
                 return "http|NA|NA|NA";
             }
         }
@@ -1045,7 +1045,7 @@ namespace ILRewriteProfilerHelper
             catch (Exception ex)
             {
                 int lineNo = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
-                Log(0, "Exception Occurred: for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + lineNo);
+                Log(ConstantParams.ERROR, "Exception Occurred: for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + lineNo);
                 return null;
             }
         }

@@ -126,7 +126,7 @@ namespace ILRewriteProfilerHelper.Callouts
     private IntPtr sendToNDC()
     {
       // This logs every field at level 1 on each send, including the query text.
-      ProfilerHelper.Log(1, $"[QualatraCallouts] sendToNDC invoked with tlsData: {tlsData}, finfo: {finfo}, eventType: {eventType}, query/backendName: {query}, statuscode: {statuscode}, methodWallTime: {methodWallTime}, threadId: {threadId}, isCallOutDone: {isCallOutDone}, RequestNotificationPhase: {RequestNotificationPhase}, DBQueryParam: {DBQueryParam}, hashCode: {hashCode}");
+      ProfilerHelper.Log(ConstantParams.WARNING, $"[QualatraCallouts] sendToNDC invoked with tlsData: {tlsData}, finfo: {finfo}, eventType: {eventType}, query/backendName: {query}, statuscode: {statuscode}, methodWallTime: {methodWallTime}, threadId: {threadId}, isCallOutDone: {isCallOutDone}, RequestNotificationPhase: {RequestNotificationPhase}, DBQueryParam: {DBQueryParam}, hashCode: {hashCode}");
       int returnVal = 0;
       return NativeMethods.SendToNDC_Bridge(tlsData, finfo, eventType, query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, backendName, ref returnVal, 1, hashCode);
     }
