@@ -197,7 +197,7 @@ namespace ILRewriteProfilerHelper
 
       // DeclaredOnly limits the lookup to the command's own type, so a Connection property
       // declared only on a base class is not found and null is returned.
-      var connProperty = args0.GetType().GetProperty(
+      var connProperty = type0.GetProperty(
                       "Connection",
                       BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
 

@@ -157,7 +157,7 @@ namespace ILRewriteProfilerHelper
               // Elapsed time since baseTime in microseconds, since a tick is 100 ns; for example
               // 25,000,000 ticks (2.5 s) gives 2,500,000. With baseTime left at DateTime.MinValue
               // this is the time since year 1.
-              long timestamp = (long)(now - baseTime).Ticks/10L;
+              long timestamp = (now - baseTime).Ticks/10L;
 
               string methodName = context.Request.Method;
               // The HTTP method is appended after a pipe, so "/orders" with GET becomes
@@ -236,7 +236,7 @@ namespace ILRewriteProfilerHelper
                     NF = Marshal.PtrToStringAnsi(NfNdPtr).Trim();
                     // Headers.Add throws if the header already exists. That exception is caught
                     // below and only logged, so the request goes on.
-                    context.Response.Headers.Add("X-TOPOFP", (string)NF);
+                    context.Response.Headers.Add("X-TOPOFP", NF);
                     NativeMethods.freePtr_Bridge(NfNdPtr);
                   }
                  }
@@ -269,7 +269,7 @@ namespace ILRewriteProfilerHelper
                   {
                     string customHdrVal = "";
                     customHdrVal = Marshal.PtrToStringAnsi(customHdrValPtr);
-                    context.Response.Headers.Add("X-QualatraNV", (string)customHdrVal);
+                    context.Response.Headers.Add("X-QualatraNV", customHdrVal);
                     NativeMethods.freePtr_Bridge(customHdrValPtr);
                    }
                  }
@@ -302,10 +302,10 @@ namespace ILRewriteProfilerHelper
              int lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
           // The pointer is also put into the logical call context so that async continuations can
           // reach it, even on failure, where it may be zero.
-          CallContext.SetData("TLSDATA",(IntPtr)v_tlsData);
+          CallContext.SetData("TLSDATA",v_tlsData);
           return v_tlsData;
         }
-        CallContext.SetData("TLSDATA",(IntPtr)v_tlsData);
+        CallContext.SetData("TLSDATA",v_tlsData);
         return v_tlsData;
       }
       public static IntPtr getHelperDepth()

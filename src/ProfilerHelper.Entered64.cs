@@ -127,9 +127,9 @@ namespace ILRewriteProfilerHelper
                                 // The URL is the path plus the query string, for example "/orders"
                                 // plus "?id=5" gives "/orders?id=5". An empty QueryString adds
                                 // nothing.
-                                PathString pstr = (PathString)hc.Request.Path;
+                                PathString pstr = hc.Request.Path;
                                 string path = pstr.ToString();
-                                QueryString query_string = (QueryString)hc.Request.QueryString;
+                                QueryString query_string = hc.Request.QueryString;
                                 urlName = path + query_string.ToString();
 
                                 // An incoming correlation header, if present, is passed on when
@@ -275,7 +275,7 @@ namespace ILRewriteProfilerHelper
                                     // stored context is used by one execution only. Get and remove
                                     // are under one lock, so no other thread can act on the same
                                     // key between them.
-                                    Boolean blRetVal = async_op_hashmap.Remove(objHashCode);
+                                    async_op_hashmap.Remove(objHashCode);
                                 }
 
                                 if (tlsData == System.IntPtr.Zero)
@@ -333,7 +333,7 @@ namespace ILRewriteProfilerHelper
                                 lock (lockObject)
                                 {
                                     async_op_hashmap.TryGetValue(objHashCode, out tlsData);
-                                    Boolean blRetVal = async_op_hashmap.Remove(objHashCode);
+                                    async_op_hashmap.Remove(objHashCode);
                                 }
 
                                 if (tlsData == System.IntPtr.Zero)
@@ -573,7 +573,7 @@ namespace ILRewriteProfilerHelper
                                 string finalHttpRespHeaders = new StringBuilder(httpRespHeaders).Replace(",", "%2C").Replace("\n", "%0A").Replace("\r", "%0D").Replace("'", "%27").Replace("\"", "%22").Replace("\\", "%5C").Replace("|", "%7C").Replace(":", "%3A").Replace("^", "%5E").Replace("/", "%2F").ToString();
                                 try
                                 {
-                                    if (!String.IsNullOrEmpty(finalHttpRespHeaders) && !(statusCode == -1)) NativeMethods.CaptureHttpReqRespHeaders(tlsData, finalHttpRespHeaders, "resp", (int)statusCode);
+                                    if (!String.IsNullOrEmpty(finalHttpRespHeaders) && !(statusCode == -1)) NativeMethods.CaptureHttpReqRespHeaders(tlsData, finalHttpRespHeaders, "resp", statusCode);
                                     // Clearing the flag here marks that response headers for this
                                     // thread were handled. A failure is only logged and does not
                                     // stop the span from being sent.
@@ -652,9 +652,7 @@ namespace ILRewriteProfilerHelper
                                 }
                                 strspan = Marshal.PtrToStringAnsi(result);
 
-                                bool destroyTransaction = true;
-                                // The transaction is always ended after the exit span. The
-                                // destroyTransaction variable is not read.
+                                // The transaction is always ended after the exit span.
                                 IntPtr endtxnresp = NativeMethods.endFP_Bridge(tlsData, longFunctionInfo, statusCode, startTime);
                                 strspan = Marshal.PtrToStringAnsi(endtxnresp);
                             }

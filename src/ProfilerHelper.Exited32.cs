@@ -113,7 +113,7 @@ namespace ILRewriteProfilerHelper
             {
               // This lookup runs outside the try block, so an exception from getName or the
               // marshalling reaches the caller instead of the catch below.
-              methodNamePtr = NativeMethods.getName((UInt32)functionId);
+              methodNamePtr = NativeMethods.getName(functionId);
               methodNameStr = Marshal.PtrToStringAnsi(methodNamePtr);
               methodNameMap32[functionId] = methodNameStr;
             }
@@ -123,7 +123,7 @@ namespace ILRewriteProfilerHelper
               // aLocalVar is used as the address of a 64-bit value that was saved when the method
               // was entered. Duration works from it, and the next lines read the raw value at that
               // address, which is passed on as val.
-              long endTime = PerfCounter.Duration((int)aLocalVar);
+              long endTime = PerfCounter.Duration(aLocalVar);
               long val = 0;
               val = *(long*)aLocalVar;
               int callout = 0;
@@ -138,7 +138,7 @@ namespace ILRewriteProfilerHelper
               else
               {
                 // Check if its callout, So that we don't need to call these timer in method Enter
-                callout = NativeMethods.isCallOut((UInt32)functionId);
+                callout = NativeMethods.isCallOut(functionId);
                 calloutMap32[functionId] = callout;
               }
              

@@ -90,9 +90,6 @@ public partial class ProfilerHelper
 	         strspan = Marshal.PtrToStringAnsi(ptr);
 	         }catch (Exception e)  
                  {
-                    StackTrace T = new StackTrace(e,true);
-                    int line1 = T.GetFrame(0).GetFileLineNumber();
-                    int line = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                     Log(ConstantParams.WARNING, "Leave:currentNotification for method: [" + methodName + "]");
 		 }
 		 //fromrequestbridge
@@ -109,14 +106,9 @@ public partial class ProfilerHelper
 		}
 	      }catch (Exception e)  
               {
-                 StackTrace T = new StackTrace(e,true);
-                 int line1 = T.GetFrame(0).GetFileLineNumber();
-                 int line = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
 	      }
 	    }catch (Exception e)  
             {
-               StackTrace T = new StackTrace(e,true);
-               int line1 = T.GetFrame(0).GetFileLineNumber();
                int line = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                Log(ConstantParams.WARNING, "Leave:Exception for method: [" + methodName + "] " + e.Message + "---line no=" + line);
             }
@@ -239,8 +231,7 @@ public partial class ProfilerHelper
 	      // The command object's hash code is the last argument. It lets the agent pair this
 	      // record with the one sent on entry and with the async completion. Two commands with
 	      // equal hash codes could not be told apart.
-	      object cmdhashResult = ((object)args0.GetHashCode());
-	      NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete1, null, null, starttime, (int)cmdhashResult);
+	      NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete1, null, null, starttime, args0.GetHashCode());
               break;
 	      #endregion SystemDataSqlClientSqlCommand
 	    case callouts.MSSQL_CALLOUT:
@@ -248,8 +239,7 @@ public partial class ProfilerHelper
              // The synchronous SqlClient paths always report as complete = 1.
              if(methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader(")||methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader(") || methodName.StartsWith("System.Data.SqlClient.SqlCommand.InternalExecuteNonQuery(")){ 
 		
-		object cmdhashResult1 = ((object)args0.GetHashCode());
-		IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult1);
+		IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
 		strspan = Marshal.PtrToStringAnsi(ptr);
 	     }else if (methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReaderAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.InternalExecuteReaderAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteScalarAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteXmlReaderAsync(")){
                 int complete2 = 1;
@@ -258,8 +248,7 @@ public partial class ProfilerHelper
                  TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
                  complete2 = 0;
                 }
-		object cmdhashResult2 =  ((object)args0.GetHashCode());
-                IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete2, null, null, starttime, (int)cmdhashResult2);
+                IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete2, null, null, starttime, args0.GetHashCode());
                 strspan = Marshal.PtrToStringAnsi(ptr);
               }
             break;
@@ -269,8 +258,7 @@ public partial class ProfilerHelper
               // For MySQL, only MySqlConnector's sync ExecuteReader is reported synchronously. The
               // async variants of both MySQL libraries go through the Task path.
               if(methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteReader(")){
-		object cmdhashResult2 =  ((object)args0.GetHashCode());
-		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult2);
+		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
               }else if (methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteScalarAsync(") || methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteReaderAsync(") || methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteDbDataReaderAsync(") || methodName.StartsWith("MySql.Data.MySqlClient.MySqlCommand.ExecuteReaderAsync(")){
                   int complete2 = 1;
                   if (returnValue != null) {
@@ -284,8 +272,7 @@ public partial class ProfilerHelper
             #endregion MySQL.Data.MySqlClient.MySqlCommand
             case callouts.PG:
               if(methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReader(")){
-		object cmdhashResult2 =  ((object)args0.GetHashCode());
-		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult2);
+		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
               } else if(methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteScalarAsync(") || methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteDbDataReaderAsync(") || methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReaderAsync(")){
                   int complete2 = 1;
                   if (returnValue != null) {
@@ -312,12 +299,10 @@ public partial class ProfilerHelper
 	    // complete = 1 keyed by the command hash.
 	    case callouts.ORACLE: //OracleClient under "System.Data.OracleClient.OracleCommand" and Oracle.ManagedDataAccess.Client uses "Oracle.ManagedDataAccess.Client.OracleCommand"
 	      if(methodName.StartsWith("System.Data.OracleClient.OracleCommand.ExecuteReader(") || methodName.StartsWith("System.Data.OracleClient.OracleCommand.ExecuteNonQueryInternal(")){
-	      object cmdhashResult4 = args0.GetHashCode();
-	      IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult4);
+	      IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
 	      strspan = Marshal.PtrToStringAnsi(ptr);
 	    } else if(methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteReader(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQuery(")) {
-	      object cmdhashResult4 = args0.GetHashCode();
-	      IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, (int)cmdhashResult4);
+	      IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
 	      strspan = Marshal.PtrToStringAnsi(ptr);
 	    } else if (methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteReaderAsync(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteScalarAsync(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteXmlReaderAsync(")) {
 	          int complete4 = 1;

@@ -33,7 +33,7 @@ namespace ILRewriteProfilerHelper
             var starttime = PerfCounter.Start();
             string hdr_key = null;
             string hdr_value = null;
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, null, null, null, null, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, null, null, null, null, hdr_key, hdr_value);
@@ -45,7 +45,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, null, null, null, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, null, null, null, hdr_key, hdr_value);
@@ -57,7 +57,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, null, null, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, null, null, hdr_key, hdr_value);
@@ -69,7 +69,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, null, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, null, hdr_key, hdr_value);
@@ -82,7 +82,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, arg3, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, arg3, hdr_key, hdr_value);
@@ -98,7 +98,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, arg3, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, arg3, hdr_key, hdr_value);
@@ -110,7 +110,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, arg3, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, arg3, hdr_key, hdr_value);
@@ -122,7 +122,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, arg3, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, arg3, hdr_key, hdr_value);
@@ -134,7 +134,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, arg3, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, arg3, hdr_key, hdr_value);
@@ -146,7 +146,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arg, arg1, arg2, arg3, ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arg, arg1, arg2, arg3, hdr_key, hdr_value);
@@ -162,7 +162,7 @@ namespace ILRewriteProfilerHelper
             string hdr_key = null;
             string hdr_value = null;
 
-            MgdEnteredFunction64((uint)0, finfo, starttime,
+            MgdEnteredFunction64(0, finfo, starttime,
                     instance, arguments[0], arguments[1], arguments[2], arguments[3], ref hdr_key, ref hdr_value);
             {
                 return new CallTargetState(finfo, starttime, instance, arguments[0], arguments[1], arguments[2], arguments[3], hdr_key, hdr_value);
@@ -177,7 +177,7 @@ namespace ILRewriteProfilerHelper
         {
             // The arguments captured at entry are taken from the state, not from the instance, so
             // the exit event reports the same values the entry event saw.
-            MgdExitedFunction64((uint)0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query);
+            MgdExitedFunction64(0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query);
             return CallTargetReturn.GetDefault();
         }
 
@@ -192,7 +192,7 @@ namespace ILRewriteProfilerHelper
             if (!isAsyncReturnType && !isValueTask)
             {
                 //Parameter returnValue can only be passed for third party return types(Task/ValueTask), not for all types, as anatomy is different for them
-                MgdExitedFunction64((uint)0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query);
+                MgdExitedFunction64(0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query);
             }
             else
             {
@@ -205,7 +205,7 @@ namespace ILRewriteProfilerHelper
                     task = returnValue.GetType().GetMethod("AsTask").Invoke(returnValue, null);
                     returnValue = (TReturn)Activator.CreateInstance(returnValue.GetType(), task);
                 }
-                MgdExitedFunction64((uint)0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, task, state._query);
+                MgdExitedFunction64(0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, task, state._query);
             }
             // The return value is passed through with the same result, so instrumentation never
             // alters what the caller receives.
