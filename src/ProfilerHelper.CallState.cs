@@ -24,27 +24,27 @@ namespace ILRewriteProfilerHelper
     {
       public static DateTime baseTime = DateTime.MinValue;
       [System.Security.SecuritySafeCritical]
-      public static void GetNDNVCookie(HttpContext context,ref string NDCookieValue, ref string NVCookieValue, ref string NDCookieStr2)
+      public static void GetNDNVCookie(HttpContext context,ref string NDCookieValue, ref string NVCookieValue, ref string NDCookieName)
       {
         try
         {
           // The cookie names are read from native memory once and cached in static pointers. Later
           // calls only convert them to strings.
-          if (NDCookiePtr2 == (IntPtr)0)
-            NDCookiePtr2 = NativeMethods.getNDSessionCookieName_Bridge();
-          if (NDCookiePtr2 != IntPtr.Zero)
-            NDCookieStr2 = Marshal.PtrToStringAnsi(NDCookiePtr2);
-          if (NVCookiePtr2 == (IntPtr)0)
-            NVCookiePtr2 = NativeMethods.getNVSessionCookieName_Bridge();
-          String NVCookieStr2 = "";
-          if (NVCookiePtr2 != IntPtr.Zero)
-            NVCookieStr2 = Marshal.PtrToStringAnsi(NVCookiePtr2);
+          if (NDCookieNamePtr == IntPtr.Zero)
+            NDCookieNamePtr = NativeMethods.getNDSessionCookieName_Bridge();
+          if (NDCookieNamePtr != IntPtr.Zero)
+            NDCookieName = Marshal.PtrToStringAnsi(NDCookieNamePtr);
+          if (NVCookieNamePtr == IntPtr.Zero)
+            NVCookieNamePtr = NativeMethods.getNVSessionCookieName_Bridge();
+          String NVCookieName = "";
+          if (NVCookieNamePtr != IntPtr.Zero)
+            NVCookieName = Marshal.PtrToStringAnsi(NVCookieNamePtr);
           // A missing cookie leaves the caller's ref value unchanged, which is "" as set by
           // getTlsData.
-          string nd_sesion_id_captured = context.Request.Cookies[NDCookieStr2];
+          string nd_sesion_id_captured = context.Request.Cookies[NDCookieName];
           if (nd_sesion_id_captured !=null)
             NDCookieValue = nd_sesion_id_captured;
-          string nv_sesion_id_captured = context.Request.Cookies[NVCookieStr2];
+          string nv_sesion_id_captured = context.Request.Cookies[NVCookieName];
           if(nv_sesion_id_captured !=null)
            NVCookieValue = nv_sesion_id_captured;
         }
@@ -120,10 +120,10 @@ namespace ILRewriteProfilerHelper
               }
               else
               {
-              string NDCookieStr2 = "";
+              string NDCookieName = "";
               // Collect the ND and NV session cookies
               if(NativeMethods.enableNVNDFlag() == 1)
-                    GetNDNVCookie(context, ref NDCookieValue, ref NVCookieValue, ref NDCookieStr2);
+                    GetNDNVCookie(context, ref NDCookieValue, ref NVCookieValue, ref NDCookieName);
               // Collect the correlation id header
               if(hrdPtr == (IntPtr)0)
                 hrdPtr = NativeMethods.getCorrelationIdHeaderBridge();
@@ -150,8 +150,8 @@ namespace ILRewriteProfilerHelper
               // time and the first UtcNow are read back to back, so timediff is nearly always 0
               // ms; it is passed to the native core as it is.
               DateTime time = DateTime.UtcNow;
-              TimeSpan timediff1 = DateTime.UtcNow.Subtract(time);
-              Int64 timediff = timediff1.Ticks / TimeSpan.TicksPerMillisecond;
+              TimeSpan elapsed = DateTime.UtcNow.Subtract(time);
+              Int64 timediff = elapsed.Ticks / TimeSpan.TicksPerMillisecond;
 
               DateTime now = DateTime.UtcNow;
               // Elapsed time since baseTime in microseconds, since a tick is 100 ns; for example
@@ -182,19 +182,19 @@ namespace ILRewriteProfilerHelper
               }
                 // Only the trailing "&" (and spaces) from the last header is trimmed. An empty
                 // header set gives "" and skips the escaping below.
-                string hdrValue2 = headers.ToString().TrimEnd(new char[] { ' ', '&' });
-                if(!string.IsNullOrEmpty(hdrValue2))
+                string requestHeaders = headers.ToString().TrimEnd(new char[] { ' ', '&' });
+                if(!string.IsNullOrEmpty(requestHeaders))
                 {
                   // The whole header string is escaped only after joining, so commas from repeated
                   // headers also become %2C.
-                  hdrValue2 = new StringBuilder(hdrValue2).Replace(",", "%2C").Replace("\n", "%A").Replace("\r", "%4D").Replace("'", "%39").Replace("\"", "%34").Replace("\\", "%5C").Replace("|", "%124").Replace(":", "%3A").Replace("^", "%5E").Replace(";", "%3B").ToString();
+                  requestHeaders = new StringBuilder(requestHeaders).Replace(",", "%2C").Replace("\n", "%A").Replace("\r", "%4D").Replace("'", "%39").Replace("\"", "%34").Replace("\\", "%5C").Replace("|", "%124").Replace(":", "%3A").Replace("^", "%5E").Replace(";", "%3B").ToString();
                 }
               int TIErrorFlag = 0;
 
               // startFP creates the native transaction, and its TLS pointer is only available
               // afterwards through getTlsData_Bridge. The error flag must be checked before the
               // pointer is stored anywhere.
-              NativeMethods.startFP_BridgeCore(hdrStr, url, hdrValue2, NDCookieValue,NVCookieValue, hdrValue, timediff, timestamp, ref TIErrorFlag);
+              NativeMethods.startFP_BridgeCore(hdrStr, url, requestHeaders, NDCookieValue,NVCookieValue, hdrValue, timediff, timestamp, ref TIErrorFlag);
               v_tlsData = NativeMethods.getTlsData_Bridge();
               // A nonzero flag ends the transaction at once with status 503 and frees the native
               // data before throwing. The pointer is then never written to Items or the native
@@ -209,7 +209,7 @@ namespace ILRewriteProfilerHelper
                 throw new HavocException("The inbound call was terminated by a deliberate fault introduced by the agent.");
               }
               setTlsData(v_tlsData);
-              NativeMethods.CaptureHttpReqRespHeaders(v_tlsData, hdrValue2, "req", -1);
+              NativeMethods.CaptureHttpReqRespHeaders(v_tlsData, requestHeaders, "req", -1);
 
               // Store this TLS data in HttpContext variable
               if(context != null && context.Items != null && context.Items.ContainsKey(ND_TX_DATA)) {}
@@ -255,8 +255,8 @@ namespace ILRewriteProfilerHelper
                        string NDSessId = "";
                        NDSessId = Marshal.PtrToStringAnsi(NDSessIdPtr);
                       // The cookie uses the name read in GetNDNVCookie. If that flag was off,
-                      // NDCookieStr2 is still "".
-                      context.Response.Cookies.Append(NDCookieStr2, NDSessId);
+                      // NDCookieName is still "".
+                      context.Response.Cookies.Append(NDCookieName, NDSessId);
                       NativeMethods.freePtr_Bridge(NDSessIdPtr);
                   }
                    

@@ -234,7 +234,7 @@ namespace ILRewriteProfilerHelper
 
                                             // Each stored entry is taken at most once. It is removed
                                             // even when the lookup found nothing, under the same lock.
-                                            bool status = async_op_hashmap.Remove(objectHash); //remove after just fetch
+                                            async_op_hashmap.Remove(objectHash); //remove after just fetch
                                         }
 
 
@@ -297,7 +297,7 @@ namespace ILRewriteProfilerHelper
                                             // Same fetch-then-remove pattern as ExecuteWorkItem,
                                             // keyed on the async result object in args0.
                                             async_op_hashmap.TryGetValue(objectHash, out tlsData);
-                                            bool status = async_op_hashmap.Remove(objectHash); //remove after just fetch
+                                            async_op_hashmap.Remove(objectHash); //remove after just fetch
                                         }
 
 

@@ -44,7 +44,7 @@ namespace ILRewriteProfilerHelper
             // exception. The same key is used for both caches below.
             ulong longFunctionInfo = unchecked((ulong)functionInfo);
 
-            IntPtr pJunk = IntPtr.Zero;
+            IntPtr methodNamePtr = IntPtr.Zero;
 
 
 
@@ -60,8 +60,8 @@ namespace ILRewriteProfilerHelper
                 // The name is read as an ANSI string from native memory and copied into a managed
                 // string right away. strName is later used with StartsWith without a null check,
                 // so the native side has to return a non-null name.
-                pJunk = NativeMethods.getName(longFunctionInfo);
-                strName = Marshal.PtrToStringAnsi(pJunk);
+                methodNamePtr = NativeMethods.getName(longFunctionInfo);
+                strName = Marshal.PtrToStringAnsi(methodNamePtr);
                 methodNameMap[longFunctionInfo] = strName;
             }
 
@@ -109,14 +109,14 @@ namespace ILRewriteProfilerHelper
                                 // context. HttpContext is read from it by reflection because the
                                 // concrete type is not referenced at compile time. A null args1
                                 // throws here and is swallowed by the outer catch.
-                                Type TypeOrigine = args1.GetType();  //[0]: 0th argument like this
-                                if (TypeOrigine == null)
+                                Type contextType = args1.GetType();  //[0]: 0th argument like this
+                                if (contextType == null)
                                 {
                                     Log(ConstantParams.ERROR, "The type object is null", "/home/team/Develop/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperQualatra/ProfilerHelper.cs", 2290, "MgdEnteredFunction64");
                                     break;
                                 }
 
-                                HttpContext hc = (HttpContext)TypeOrigine.GetProperty("HttpContext").GetValue(args1, null);
+                                HttpContext hc = (HttpContext)contextType.GetProperty("HttpContext").GetValue(args1, null);
 
                                 if (hc == null)
                                 {
@@ -677,8 +677,8 @@ namespace ILRewriteProfilerHelper
                                 // take the first path, and everything else is treated as
                                 // HttpWebRequest. A null args0 throws here and is caught by the
                                 // outer handler.
-                                Type TypeOrigine1 = args0.GetType();  //[0]: 0th argument like this
-                                if (TypeOrigine1 == null)
+                                Type instanceType = args0.GetType();  //[0]: 0th argument like this
+                                if (instanceType == null)
                                 {
                                     Log(ConstantParams.ERROR, "Type of args[0] returned as null so breaking.", "/home/team/Develop/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperQualatra/ProfilerHelper.cs", 2824, "MgdEnteredFunction64");
                                 }
@@ -688,7 +688,7 @@ namespace ILRewriteProfilerHelper
                                     Boolean dataFlag = false;
                                     // EndsWith on the full name also matches types in other
                                     // namespaces that end with the same text.
-                                    if (TypeOrigine1.FullName.EndsWith("System.Net.Http.HttpClient") || TypeOrigine1.FullName.EndsWith("System.Net.Http.HttpClientHandler") || TypeOrigine1.FullName.EndsWith("System.Net.Http.SocketsHttpHandler"))
+                                    if (instanceType.FullName.EndsWith("System.Net.Http.HttpClient") || instanceType.FullName.EndsWith("System.Net.Http.HttpClientHandler") || instanceType.FullName.EndsWith("System.Net.Http.SocketsHttpHandler"))
                                     {
                                         dataFlag = true;
                                     }
@@ -842,11 +842,10 @@ namespace ILRewriteProfilerHelper
                             // A null command is sent as a null query, not as an empty string.
                             object commandObj = cmdProp?.GetValue(args1);
                             // The instance hash code is passed to the native side as a correlation
-                            // id for the span. The object is unboxed back to int when it is
-                            // passed.
-                            object redisHashCode = args0.GetHashCode();
+                            // id for the span.
+                            int redisHashCode = args0.GetHashCode();
                             int err1 = 0;
-                            IntPtr result1 = NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, commandObj != null ? commandObj.ToString() : null, -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err1, 1, (int)redisHashCode);
+                            NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, commandObj != null ? commandObj.ToString() : null, -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err1, 1, redisHashCode);
                             if (err1 != 0)
                             {
                                 NativeMethods.SendToNDC_BridgeCore(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_FAULT_END, backendName, 503, 0, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, startTime, (int)redisHashCode);
@@ -1269,17 +1268,17 @@ namespace ILRewriteProfilerHelper
                                 string rabbitMQconObjectConsume = args0.ToString();
                                 backendName = getConnectionStringForMQ(rabbitMQconObjectConsume);
                                 
-                                int err5 = 0;
+                                int err = 0;
                                 // Call getCallOutInfoHeader directly after setting the backend name
                                 IntPtr callOutInfoHeader = NativeMethods.getCallOutInfoHeader(tlsData, backendName);
 
-                                IntPtr result5 = NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, "", -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err5, 1, 0);
-                                if (err5 != 0)
+                                IntPtr result = NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, "", -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err, 1, 0);
+                                if (err != 0)
                                 {
-                                    result5 = NativeMethods.SendToNDC_BridgeCore(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_FAULT_END, backendName, 503, 0, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, startTime, 0);
+                                    result = NativeMethods.SendToNDC_BridgeCore(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_FAULT_END, backendName, 503, 0, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, startTime, 0);
                                     throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
                                 }
-                                strspan = Marshal.PtrToStringAnsi(result5);
+                                strspan = Marshal.PtrToStringAnsi(result);
                             }
                             else if(strName.StartsWith("RabbitMQ.Client.Impl.ModelBase.BasicPublish("))
                             {
@@ -1289,14 +1288,14 @@ namespace ILRewriteProfilerHelper
                                 // Call getCallOutInfoHeader directly after setting the backend name
                                 IntPtr callOutInfoHeader = NativeMethods.getCallOutInfoHeader(tlsData, backendName);
 
-                                int err5 = 0;
-                                IntPtr result5 = NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, "", -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err5, 1, 0);
-                                if (err5 != 0)
+                                int err = 0;
+                                IntPtr result = NativeMethods.SendToNDC_Bridge(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_START, "", -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, backendName, ref err, 1, 0);
+                                if (err != 0)
                                 {
-                                    result5 = NativeMethods.SendToNDC_BridgeCore(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_FAULT_END, backendName, 503, 0, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, startTime, 0);
+                                    result = NativeMethods.SendToNDC_BridgeCore(tlsData, longFunctionInfo, QUALATRAProfilerInterface.PROGRESS_FAULT_END, backendName, 503, 0, (ulong)Thread.CurrentThread.ManagedThreadId, 1, null, null, startTime, 0);
                                     throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
                                 }
-                                strspan = Marshal.PtrToStringAnsi(result5);
+                                strspan = Marshal.PtrToStringAnsi(result);
                             }
                             break;
 

@@ -68,8 +68,8 @@ namespace ILRewriteProfilerHelper
         static string strspan = null;
         static int enableNVNDSession = -1;
         static int enableDBBackendName = -1;
-        static IntPtr NDCookiePtr2 = IntPtr.Zero;
-        static IntPtr NVCookiePtr2 = IntPtr.Zero;
+        static IntPtr NDCookieNamePtr = IntPtr.Zero;
+        static IntPtr NVCookieNamePtr = IntPtr.Zero;
 
         // Use a ThreadLocal<MyThreadLocalData>
         static ThreadLocal<MyThreadLocalData> threadLocalData = new ThreadLocal<MyThreadLocalData>(() => new MyThreadLocalData());
@@ -154,13 +154,13 @@ namespace ILRewriteProfilerHelper
                            {
                                    try
                                    {
-                                       int helperDepth2 = 0;
+                                       int depth = 0;
                                        int respCode = 0;
                                        // The context is read through reflection from args1. Without
                                        // one, 0 is sent as the response code, as on the System.Web
                                        // path, and the depth and TLS data are still released below.
-                                       HttpContext httpContext2 = args1?.GetType().GetProperty("HttpContext")?.GetValue(args1, null) as HttpContext;
-                                       if (httpContext2 == null)
+                                       HttpContext httpContext = args1?.GetType().GetProperty("HttpContext")?.GetValue(args1, null) as HttpContext;
+                                       if (httpContext == null)
                                        {
                                          Log(ConstantParams.WARNING, "Leave:HttpContext is passed null for method: [" + methodNameStr + "]");
                                        }
@@ -168,15 +168,15 @@ namespace ILRewriteProfilerHelper
                                        {
                                          // The status code is read at exit, so the reported
                                          // response code is the one the pipeline finally set.
-                                         respCode = httpContext2.Response.StatusCode;
+                                         respCode = httpContext.Response.StatusCode;
                                        }
 
                                        try
                                        {
                                           // The report must go out before the TLS data can be
                                           // freed below, because it uses tls_data.
-                                          IntPtr res3 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                                          strspan = Marshal.PtrToStringAnsi(res3);
+                                          IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                                          strspan = Marshal.PtrToStringAnsi(spanPtr);
                                        }
                                        catch(Exception e)
                                        {
@@ -191,11 +191,11 @@ namespace ILRewriteProfilerHelper
                                           // deeper level would pull the data out from under an
                                           // enclosing request that is still running.
                                           HelperThreadLocal.reduceHelperDepth();
-                                          helperDepth2 = (int)HelperThreadLocal.getHelperDepth();
+                                          depth = (int)HelperThreadLocal.getHelperDepth();
                                           // Get if its Endfp disable
                                           int flag = NativeMethods.getEndfpFlag(tls_data);
 
-                                          if(helperDepth2 <= 0)
+                                          if(depth <= 0)
                                           {
                                               // Free the TLS here in case of external requests after the Tls is used to send data to ndc
                                                 if(flag == 1)
@@ -216,21 +216,21 @@ namespace ILRewriteProfilerHelper
                           // For NetFx in AspNet.. get response code in Exit method
                           else if(methodNameStr.EndsWith("System.Web.HttpRuntime.ProcessRequestNoDemand")) 
                           {
-                              int helperDepth2 = 0;
+                              int depth = 0;
                               int respCode = 0;              
                               // No status code is available on this path, so 0 is sent as the
                               // response code.
-                              IntPtr res3 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                              strspan = Marshal.PtrToStringAnsi(res3);
+                              IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                              strspan = Marshal.PtrToStringAnsi(spanPtr);
 
                               // Same order as the ASP.NET Core path: report first, then reduce the
                               // depth, then free the TLS only at the outermost level.
                               HelperThreadLocal.reduceHelperDepth();
                               IntPtr helperPtr = HelperThreadLocal.getHelperDepth();
-                              helperDepth2 = helperPtr.ToInt32();
+                              depth = helperPtr.ToInt32();
                               int flag = NativeMethods.getEndfpFlag(tls_data);
 
-                              if (helperDepth2 <= 0)
+                              if (depth <= 0)
                               {
                                    if(flag == 1)
                                    NativeMethods.freeTLSData(tls_data);
@@ -244,8 +244,8 @@ namespace ILRewriteProfilerHelper
                  {
                    // The request-stream phase is reported with -1, meaning no response code exists
                    // yet.
-                   IntPtr res1 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                   strspan = Marshal.PtrToStringAnsi(res1);
+                   IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                   strspan = Marshal.PtrToStringAnsi(spanPtr);
                  }
                  else if(methodNameStr.EndsWith("System.Threading.IThreadPoolWorkItem.ExecuteWorkItem"))
                  {                                         
@@ -258,18 +258,18 @@ namespace ILRewriteProfilerHelper
                    // For WCF the depth is reduced before the report, which is the reverse of the
                    // web request paths.
                    HelperThreadLocal.reduceHelperDepth();
-                   IntPtr res = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                   strspan = Marshal.PtrToStringAnsi(res);
+                   IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                   strspan = Marshal.PtrToStringAnsi(spanPtr);
 
                  }else if(methodNameStr.EndsWith("NLog.Logger.Error"))
                  {
-                      IntPtr res4001 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                      strspan = Marshal.PtrToStringAnsi(res4001);
+                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                      strspan = Marshal.PtrToStringAnsi(spanPtr);
                  }
                  else if(methodNameStr.EndsWith("Microsoft.Practices.EnterpriseLibrary.ExceptionHandling.ExceptionManager.HandleException"))
                  {
-                      IntPtr res551 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                      strspan = Marshal.PtrToStringAnsi(res551);
+                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                      strspan = Marshal.PtrToStringAnsi(spanPtr);
                  }
                  break;
           case callouts.HTTP_CALLOUT:
@@ -297,26 +297,26 @@ namespace ILRewriteProfilerHelper
 
                          // This cast throws if args1 is not an HttpRequestMessage. The outer catch
                          // logs the exception and nothing is reported.
-                         HttpRequestMessage req17 = (HttpRequestMessage)args1;
+                         HttpRequestMessage request = (HttpRequestMessage)args1;
 
-                         if(req17 == null)
+                         if(request == null)
                          {
                            Log(ConstantParams.ERROR, "Enter:HttpClient instance is passed null");
                            break;
                          }
 
-                        int configBackendName14 = get_configBackendName();
-                        String backendName16 = null;
+                        int configBackendName = get_configBackendName();
+                        String backendName = null;
                         if(methodNameStr.EndsWith("System.Net.Http.HttpClient.SendAsync"))
                         {
                          // HttpClient.get_BaseAddress() - For each request we are getting base address and then appending relative path
-                          backendName16 = getBackendNameForHttpClient((System.Net.Http.HttpClient)args0, req17, configBackendName14);
+                          backendName = getBackendNameForHttpClient((System.Net.Http.HttpClient)args0, request, configBackendName);
                         }
                         else
                         {
                           // Every path except HttpClient.SendAsync builds the backend name from
                           // the request alone, without a client base address.
-                          backendName16 = getBackendNameForHttpClientHandler(req17, configBackendName14);
+                          backendName = getBackendNameForHttpClientHandler(request, configBackendName);
                         }
                         /* IIS related start */  
 
@@ -324,41 +324,41 @@ namespace ILRewriteProfilerHelper
                         // The marker header is added only once per request. IIS_ADD_HEADER is 1
                         // only for the call that added it, so a request already marked upstream is
                         // reported with 0. The header stays on the outgoing request.
-                        if (!req17.Headers.Contains("CallOutDone"))
+                        if (!request.Headers.Contains("CallOutDone"))
                         {
                            IIS_ADD_HEADER = 1;
-                           req17.Headers.Add("CallOutDone", "1");
+                           request.Headers.Add("CallOutDone", "1");
                         }
                         /* IIS code end */  
 
-                        IntPtr res7 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName16, 200, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, req17.RequestUri.OriginalString, null, val, 0);
-                        strspan = Marshal.PtrToStringAnsi(res7);
+                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName, 200, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, request.RequestUri.OriginalString, null, val, 0);
+                        strspan = Marshal.PtrToStringAnsi(spanPtr);
                      }
                   }
                   else
                   {
                       if (methodNameStr.EndsWith("System.Net.HttpWebRequest.GetResponse") || methodNameStr.EndsWith("System.Net.HttpWebRequest.BeginGetResponse"))
                       {
-                         HttpWebRequest req18 = (HttpWebRequest)args0;
-                         if(req18 == null)
+                         HttpWebRequest request = (HttpWebRequest)args0;
+                         if(request == null)
                          {
                              Log(ConstantParams.WARNING, "Leave:HttpWebRequest instance is passed null for System.Net.HttpWebRequest.GetResponse");
                             break;
                          }
-                        int configBackendName15 = get_configBackendName();
-                        String backendName17 = getBackendName(req18, configBackendName15);
+                        int configBackendName = get_configBackendName();
+                        String backendName = getBackendName(request, configBackendName);
                         /* IIS related start */  
                         int IIS_ADD_HEADER = 0;
                         // A missing header and an empty value both count as unmarked.
-                        if (string.IsNullOrEmpty(req18.Headers.Get("CallOutDone")))
+                        if (string.IsNullOrEmpty(request.Headers.Get("CallOutDone")))
                         {
                            IIS_ADD_HEADER = 1;
-                           req18.Headers.Add("CallOutDone", "1");
+                           request.Headers.Add("CallOutDone", "1");
                         }
                         // As with HttpClient, 200 is sent as the response code and the original,
                         // unescaped URI string is passed along.
-                        IntPtr res7 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName17, 200, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, req18.RequestUri.OriginalString, null, val, 0);
-                        strspan = Marshal.PtrToStringAnsi(res7);
+                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName, 200, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, request.RequestUri.OriginalString, null, val, 0);
+                        strspan = Marshal.PtrToStringAnsi(spanPtr);
                       } /* IIS code end */  
                    }
 
@@ -396,8 +396,8 @@ namespace ILRewriteProfilerHelper
                    }
                    else if(methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.SetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetStringAsync"))
                    {           
-                      IntPtr res11 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                      strspan = Marshal.PtrToStringAnsi(res11);
+                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                      strspan = Marshal.PtrToStringAnsi(spanPtr);
                    }
                    break;
           case callouts.MSSQL_CALLOUT:
@@ -418,10 +418,10 @@ namespace ILRewriteProfilerHelper
                           // The connection string is read through reflection. If the type has no
                           // ConnectionString property, the call throws and the outer catch logs
                           // it.
-                          string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
+                          string connectionString = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
                           Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
                           // The returned name is not used in this method.
-                          String be_name12 = getBackendNameForSql(connStr03);
+                          String backendName = getBackendNameForSql(connectionString);
                         }
                         else
                         {
@@ -438,8 +438,8 @@ namespace ILRewriteProfilerHelper
                               break;
                           }
                           // A single space is sent as the backend name, not an empty string.
-                          IntPtr res6 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, " ", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                          strspan = Marshal.PtrToStringAnsi(res6);
+                          IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, " ", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                          strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlConnection.OpenAsync"))
                   {  
@@ -456,10 +456,10 @@ namespace ILRewriteProfilerHelper
                               Log(ConstantParams.WARNING,"OpenAsync Get Enter:SqlConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }
-                          string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
+                          string connectionString = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
                           Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
-                          String be_name12 = getBackendNameForSql(connStr03);
-                          Log(ConstantParams.WARNING,"OpenAsync Get: MgdExited64 BackendName after tokenize " + be_name12);
+                          String backendName = getBackendNameForSql(connectionString);
+                          Log(ConstantParams.WARNING,"OpenAsync Get: MgdExited64 BackendName after tokenize " + backendName);
 
                         }
                         else
@@ -480,10 +480,10 @@ namespace ILRewriteProfilerHelper
                           {
                               break;
                           }
-                          string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
+                          string connectionString = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
                           Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
-                          String be_name12 = getBackendNameForSql(connStr03);
-                          Log(ConstantParams.WARNING,"OpenAsync Get: MgdExited64 BackendName after tokenize " + be_name12);
+                          String backendName = getBackendNameForSql(connectionString);
+                          Log(ConstantParams.WARNING,"OpenAsync Get: MgdExited64 BackendName after tokenize " + backendName);
 
                         }
                         else
@@ -493,30 +493,28 @@ namespace ILRewriteProfilerHelper
                   }
                   else if(methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader") || methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader") || methodNameStr.EndsWith("System.Data.SqlClient.SqlCommand.InternalExecuteNonQuery"))
                   {
-                          // The hash code of args1 is boxed and then cast back to int. It is
-                          // passed as the last argument, so the native side can tell the exit of
-                          // one command apart from another.
-                          Object obj = args1.GetHashCode();
-                          IntPtr  res8 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, (int)obj);
-                          strspan = Marshal.PtrToStringAnsi(res8);
+                          // The hash code of args1 is passed as the last argument, so the native
+                          // side can tell the exit of one command apart from another.
+                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, args1.GetHashCode());
+                          strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.SetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetStringAsync"))
                   {           
-                        Type t2 = args1.GetType();
+                        Type keyType = args1.GetType();
                         // This cast throws if args1 is not a string, and then nothing is reported.
                         string strGetKey = (string) args1;               
                         // From task (out param) find local result 
                         byte[] getBytes = ((IDistributedCache)args0).Get(strGetKey);
                         string strGetValue = getBytes == null ? null : System.Text.Encoding.UTF8.GetString(getBytes);
-                        if (t2 == null)
+                        if (keyType == null)
                         {
                              Log(ConstantParams.ERROR, "Enter:RedisCache object is passed null ");
                              break;
                         }
                         else
                         {
-                              IntPtr res11 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                              strspan = Marshal.PtrToStringAnsi(res11);
+                              IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                              strspan = Marshal.PtrToStringAnsi(spanPtr);
                         }
                    }
                    break;
@@ -525,8 +523,8 @@ namespace ILRewriteProfilerHelper
                    {    
                         // These Mongo operations are reported with the shared ND_BE_NAME, which is
                         // whatever name the last connection set.
-                        IntPtr res11 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                        strspan = Marshal.PtrToStringAnsi(res11);
+                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                        strspan = Marshal.PtrToStringAnsi(spanPtr);
                    }
                    break;
           case callouts.ORACLE:
@@ -542,9 +540,9 @@ namespace ILRewriteProfilerHelper
                               Log(ConstantParams.ERROR,"Enter:OracleConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }                                
-                          string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
+                          string connectionString = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
                           Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
-                          String be_name12 = getBackendNameForOracle(connStr03);
+                          String backendName = getBackendNameForOracle(connectionString);
                         }
                         else
                         {
@@ -553,8 +551,8 @@ namespace ILRewriteProfilerHelper
                   }
                   else if(methodNameStr.EndsWith("System.Data.OracleClient.OracleCommand.ExecuteReader") || methodNameStr.EndsWith("System.Data.OracleClient.OracleCommand.ExecuteNonQueryInternal"))
                   {
-                          IntPtr  res10 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                          strspan = Marshal.PtrToStringAnsi(res10);
+                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                          strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("Oracle.ManagedDataAccess.Client.OracleConnection.Open"))
                   {  
@@ -568,9 +566,9 @@ namespace ILRewriteProfilerHelper
                               Log(ConstantParams.ERROR,"Enter:OracleConnection instance is passed null for [" + methodNameStr + "]");
                               break;
                           }                                
-                          string connStr03 = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
+                          string connectionString = (String)t.GetProperty("ConnectionString").GetValue(args0, null);
                           Log(ConstantParams.WARNING,"ConnectionString read for: " + methodNameStr);
-                          String be_name12 = getBackendNameForOracle(connStr03);
+                          String backendName = getBackendNameForOracle(connectionString);
                         }
                         else
                         {
@@ -579,22 +577,22 @@ namespace ILRewriteProfilerHelper
                   }
                   else if(methodNameStr.EndsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteReader") || methodNameStr.EndsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQuery"))
                   {
-                          IntPtr  res10 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                          strspan = Marshal.PtrToStringAnsi(res10);
+                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                          strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   break;
           case callouts.CUSTOM_LOG:
                    // This kind is reported with no backend name and no response code.
-                   IntPtr ressC = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                   strspan = Marshal.PtrToStringAnsi(ressC);
+                   IntPtr logSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                   strspan = Marshal.PtrToStringAnsi(logSpanPtr);
                    break;
           case callouts.CUSTOM_ENTRY:
                 // The method name itself is sent as the backend. endFP_Bridge is then called, and
                 // its result replaces the span string from the first call.
-                IntPtr ress = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, methodNameStr, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                strspan = Marshal.PtrToStringAnsi(ress);
-                IntPtr ress7 = NativeMethods.endFP_Bridge(tls_data, functionId, 0, val);
-                strspan = Marshal.PtrToStringAnsi(ress7);
+                IntPtr methodSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, methodNameStr, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                strspan = Marshal.PtrToStringAnsi(methodSpanPtr);
+                IntPtr endPtr = NativeMethods.endFP_Bridge(tls_data, functionId, 0, val);
+                strspan = Marshal.PtrToStringAnsi(endPtr);
                 break;
           case callouts.RABBITMQ_CALLOUT:
                   if(methodNameStr.EndsWith("RabbitMQ.Client.Impl.ModelBase.BasicConsume"))
@@ -607,8 +605,8 @@ namespace ILRewriteProfilerHelper
                        string mConsumerTag = args1.ToString();
                        // The header flag argument is always 1 for the RabbitMQ consume and publish
                        // paths.
-                       IntPtr res003 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
-                       strspan = Marshal.PtrToStringAnsi(res003);
+                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
+                       strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("RabbitMQ.Client.Impl.ModelBase.BasicPublish"))
                   {
@@ -617,8 +615,8 @@ namespace ILRewriteProfilerHelper
                        // args2 is converted to a string here. If args2 is null, ToString throws
                        // and the publish is not reported.
                        string mConsumerTag = args2.ToString(); 
-                       IntPtr res003 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
-                       strspan = Marshal.PtrToStringAnsi(res003);
+                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
+                       strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   break;
           case callouts.TX_EXIT:
@@ -632,8 +630,8 @@ namespace ILRewriteProfilerHelper
                   }
                   else
                   {
-                    IntPtr res20 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                    strspan = Marshal.PtrToStringAnsi(res20);
+                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                    strspan = Marshal.PtrToStringAnsi(spanPtr);
                     // The depth is reduced only after the report is sent.
                     HelperThreadLocal.reduceHelperDepth();
                   }
@@ -641,24 +639,24 @@ namespace ILRewriteProfilerHelper
             default:
                  // Any other callout kind gets a plain timing report with no backend name and no
                  // response code.
-                 IntPtr res36 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-                 strspan = Marshal.PtrToStringAnsi(res36);
+                 IntPtr defaultSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                 strspan = Marshal.PtrToStringAnsi(defaultSpanPtr);
                  break;
           }
         }
         else
         {
              // For all non-callouts continue, it can be event or partial instrumentation
-             IntPtr res36 = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
-             strspan = Marshal.PtrToStringAnsi(res36);
+             IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+             strspan = Marshal.PtrToStringAnsi(spanPtr);
         }
      }
      catch ( Exception e )
      {
            // Frame 0 is where the exception was thrown. The line number is 0 when no symbol data
            // is available.
-           int lineNo3 = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-           Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + methodNameStr + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception in : " + e.Message + "---line no=" + lineNo3);
+           int lineNo = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
+           Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + methodNameStr + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception in : " + e.Message + "---line no=" + lineNo);
      }
     }
   }

@@ -67,7 +67,7 @@ public partial class ProfilerHelper
 	       // entry point, so the method name prefix picks the branch.
 	       if(methodName.StartsWith("Microsoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync(")) {
 	          try{
-	            int elapsedTime = 0;
+	            int depth = 0;
 	            int httpStatusCode = 0;
 	    // The hosting context argument exposes HttpContext only through reflection here. Without
 	    // one, 0 is sent as the status code, and the depth and TLS data are still released below.
@@ -97,9 +97,9 @@ public partial class ProfilerHelper
 		// The depth is lowered once per request exit. Only when it drops to zero or below, and the
 		// agent has set the end flag, is the per-thread data released.
 		HelperThreadLocal.reduceHelperDepth();
-		elapsedTime  =  (int)HelperThreadLocal.getHelperDepth();
+		depth  =  (int)HelperThreadLocal.getHelperDepth();
 		int endfpFlag = NativeMethods.getEndfpFlag(tlsData);
-		if((elapsedTime <= 0) && (endfpFlag == 1))
+		if((depth <= 0) && (endfpFlag == 1))
                 {
                     // After this call tlsData must not be used again on this path.
                     NativeMethods.freeTLSData(tlsData);
@@ -113,7 +113,7 @@ public partial class ProfilerHelper
                Log(ConstantParams.WARNING, "Leave:Exception for method: [" + methodName + "] " + e.Message + "---line no=" + line);
             }
             }else if(methodName.StartsWith("System.Web.HttpRuntime.ProcessRequestNoDemand(")){
-                        int elapsedTime = 0;
+                        int depth = 0;
 	                // On this path the status code stays 0, so the agent gets no real HTTP status
 	                // here.
 	                int httpStatusCode = 0;
@@ -123,11 +123,11 @@ public partial class ProfilerHelper
 		        //fromrequestbridge
 	              	HelperThreadLocal.reduceHelperDepth();
                         IntPtr helperDepth =  HelperThreadLocal.getHelperDepth();
-                        elapsedTime  =  helperDepth.ToInt32();
+                        depth  =  helperDepth.ToInt32();
 		        int endfpFlag = NativeMethods.getEndfpFlag(tlsData);
                         // This follows the same release rule as the ASP.NET Core branch: depth at
                         // or below zero and end flag equal to 1.
-                        if(elapsedTime <= 0)
+                        if(depth <= 0)
                         {
                           if(endfpFlag == 1) {
 			  NativeMethods.freeTLSData(tlsData);
@@ -161,8 +161,8 @@ public partial class ProfilerHelper
             break;
            case callouts.HTTP_CALLOUT: // HttpClientHandler SendAsync.
                #region HttpClientTest
-               var typeVar = args0.GetType();
-               if (typeVar == null)
+               var instanceType = args0.GetType();
+               if (instanceType == null)
                {
                     Log(ConstantParams.WARNING,"Type of args[0] returned as null so breaking.");
                   break;
@@ -170,7 +170,7 @@ public partial class ProfilerHelper
                bool isHttpClientRequest = false;
                // The type suffix check keeps tag 3 limited to HttpClient and its handlers. Any
                // other receiver falls through to the HttpWebRequest branch.
-               if (typeVar.FullName.EndsWith("System.Net.Http.HttpClient") || typeVar.FullName.EndsWith("System.Net.Http.HttpClientHandler") || typeVar.FullName.EndsWith("System.Net.Http.SocketsHttpHandler")) {
+               if (instanceType.FullName.EndsWith("System.Net.Http.HttpClient") || instanceType.FullName.EndsWith("System.Net.Http.HttpClientHandler") || instanceType.FullName.EndsWith("System.Net.Http.SocketsHttpHandler")) {
                   isHttpClientRequest = true;
                }
                if(isHttpClientRequest){
@@ -222,16 +222,16 @@ public partial class ProfilerHelper
               #region SystemDataSqlClientSqlCommand
               // The same sync/async rule applies as for HttpClient: a returned Task hands
               // completion reporting to TaskCompletionHandler.
-              int complete1 = 1;
+              int redisComplete = 1;
 	      if (returnValue != null) {
-	         complete1 = 0;
+	         redisComplete = 0;
 	         Task res = (Task)returnValue;
 	         TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
 	      }
 	      // The command object's hash code is the last argument. It lets the agent pair this
 	      // record with the one sent on entry and with the async completion. Two commands with
 	      // equal hash codes could not be told apart.
-	      NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete1, null, null, starttime, args0.GetHashCode());
+	      NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, redisComplete, null, null, starttime, args0.GetHashCode());
               break;
 	      #endregion SystemDataSqlClientSqlCommand
 	    case callouts.MSSQL_CALLOUT:
@@ -242,13 +242,13 @@ public partial class ProfilerHelper
 		IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
 		strspan = Marshal.PtrToStringAnsi(ptr);
 	     }else if (methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReaderAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.InternalExecuteReaderAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteScalarAsync(") || methodName.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteXmlReaderAsync(")){
-                int complete2 = 1;
+                int complete = 1;
                 if (returnValue != null) {
                  Task res = (Task)returnValue;
                  TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
-                 complete2 = 0;
+                 complete = 0;
                 }
-                IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete2, null, null, starttime, args0.GetHashCode());
+                IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete, null, null, starttime, args0.GetHashCode());
                 strspan = Marshal.PtrToStringAnsi(ptr);
               }
             break;
@@ -260,13 +260,13 @@ public partial class ProfilerHelper
               if(methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteReader(")){
 		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
               }else if (methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteScalarAsync(") || methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteReaderAsync(") || methodName.StartsWith("MySqlConnector.MySqlCommand.ExecuteDbDataReaderAsync(") || methodName.StartsWith("MySql.Data.MySqlClient.MySqlCommand.ExecuteReaderAsync(")){
-                  int complete2 = 1;
+                  int complete = 1;
                   if (returnValue != null) {
                     Task res = (Task)returnValue;
                     TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
-                    complete2 = 0;
+                    complete = 0;
                   }
-                  NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete2, null, null, starttime, args0.GetHashCode());
+                  NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete, null, null, starttime, args0.GetHashCode());
                }
             break;
             #endregion MySQL.Data.MySqlClient.MySqlCommand
@@ -274,13 +274,13 @@ public partial class ProfilerHelper
               if(methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReader(")){
 		NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
               } else if(methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteScalarAsync(") || methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteDbDataReaderAsync(") || methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReaderAsync(")){
-                  int complete2 = 1;
+                  int complete = 1;
                   if (returnValue != null) {
                     Task res = (Task)returnValue;
                     TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
-                    complete2 = 0;
+                    complete = 0;
                   }
-                  NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete2, null, null, starttime, args0.GetHashCode());
+                  NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete, null, null, starttime, args0.GetHashCode());
               }
             break;
 	    case callouts.MONGO_DB: //Call OUT for MongoDb callout
@@ -305,15 +305,15 @@ public partial class ProfilerHelper
 	      IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, args0.GetHashCode());
 	      strspan = Marshal.PtrToStringAnsi(ptr);
 	    } else if (methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQueryAsync(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteReaderAsync(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteScalarAsync(") || methodName.StartsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteXmlReaderAsync(")) {
-	          int complete4 = 1;
+	          int complete = 1;
 	          // A returned Task is handed to TaskCompletionHandler so its end is reported when it
 	          // finishes.
 	          if (returnValue != null) {
 		    Task res = (Task)returnValue;
 		    TaskCompletionHandler.Handle(res, tlsData, fId, backendName, (ulong)Thread.CurrentThread.ManagedThreadId, null,starttime,args0.GetHashCode(),query);
-		    complete4 = 0;
+		    complete = 0;
 		  }
-		  IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete4, null, null, starttime, args0.GetHashCode());
+		  IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, complete, null, null, starttime, args0.GetHashCode());
 	      }
 	    break;
 	    // Tag 83 is handled on exit by doing nothing.
@@ -325,10 +325,10 @@ public partial class ProfilerHelper
 	    case callouts.CUSTOM_ENTRY: //only endfp
               // For tag 6 the method name goes in the backend-name slot, and the exit is reported
               // first. endFP_Bridge is then called to close the flow for this function.
-              IntPtr ptr1 = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, methodName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0);
-              strspan = Marshal.PtrToStringAnsi(ptr1);
-              IntPtr ptr2 = NativeMethods.endFP_Bridge(tlsData, fId, 0, starttime);
-              strspan = Marshal.PtrToStringAnsi(ptr2);
+              IntPtr methodSpanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, methodName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0);
+              strspan = Marshal.PtrToStringAnsi(methodSpanPtr);
+              IntPtr endPtr = NativeMethods.endFP_Bridge(tlsData, fId, 0, starttime);
+              strspan = Marshal.PtrToStringAnsi(endPtr);
 
             break;
 	    case callouts.RABBITMQ_CALLOUT:
@@ -360,8 +360,8 @@ public partial class ProfilerHelper
 	      {
 		break;
 	      }
-	      IntPtr ptr5 = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, "", -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 0,null, null, starttime, 0);
-	      strspan = Marshal.PtrToStringAnsi(ptr5);
+	      IntPtr moveNextSpanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, "", -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 0,null, null, starttime, 0);
+	      strspan = Marshal.PtrToStringAnsi(moveNextSpanPtr);
               // The depth is lowered after the report is sent, and the TLS data is never freed on
               // this path.
               HelperThreadLocal.reduceHelperDepth();
@@ -370,8 +370,8 @@ public partial class ProfilerHelper
 	    default:
 	      // An unknown tag, or a non-callout function at the end, gets a generic exit record with
 	      // an empty backend, status -1, complete = 0 and a zero hash.
-	      IntPtr ptr6 = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, "", -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 0,null, null, starttime, 0);
-	      strspan = Marshal.PtrToStringAnsi(ptr6);
+	      IntPtr defaultSpanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, "", -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 0,null, null, starttime, 0);
+	      strspan = Marshal.PtrToStringAnsi(defaultSpanPtr);
               break;
           }
          }else {
@@ -383,8 +383,8 @@ public partial class ProfilerHelper
       {
         // Any exception from reflection, casts or native calls is logged with the method name and
         // thread id and then swallowed, so the instrumented method's return is never affected.
-        int line2 = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-        Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception in : " + e.Message + "---line no=" + line2);
+        int lineNo = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
+        Log(ConstantParams.WARNING, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] Exception in : " + e.Message + "---line no=" + lineNo);
 
       }
     }
