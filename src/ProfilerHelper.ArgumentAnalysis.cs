@@ -6,10 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-using ILRewriteProfilerHelper;
 using ILRewriteProfilerHelper.Native;
-using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Linq;
 
@@ -409,7 +406,7 @@ namespace ILRewriteProfilerHelper
         object logEntry = args1;
         Type logType = logEntry.GetType();
 
-        // 1️⃣ Text Message Only (NO serialization)
+        // Text Message Only (NO serialization)
         string template = null;
 
         // The message template is read from the compiler-generated backing field, so this depends
@@ -437,7 +434,7 @@ namespace ILRewriteProfilerHelper
         if (string.IsNullOrEmpty(template))
           return null;
 
-        // 2️⃣ Replace Properties manually (only scalar values)
+        // Replace Properties manually (only scalar values)
         var properties = logType.GetProperty(
             "Properties",
             BindingFlags.Public | BindingFlags.Instance)?.GetValue(logEntry) as IDictionary;
