@@ -53,15 +53,15 @@ namespace ILRewriteProfilerHelper
                 methodNameMap32[funcInfo32] = MName;
             }
 
-            // The same rewritten local feeds both urlstID and burnTime. Both are passed through
+            // The same rewritten local feeds both wallTime and startTime. Both are passed through
             // unchanged to every native send.
-            long urlstID = aLocalVar;
+            long wallTime = aLocalVar;
             IntPtr tlsData = IntPtr.Zero;
 
             try
             {
-                long burnTime = 0;
-                burnTime = aLocalVar;
+                long startTime = 0;
+                startTime = aLocalVar;
 
                 // A zero pointer means this thread has not been tagged to a request. Most branches
                 // below treat zero as "nothing to record" and stop.
@@ -135,7 +135,7 @@ namespace ILRewriteProfilerHelper
                                         break;
                                     }
 
-                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, url, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, url, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                     // strspan is overwritten by every send. It holds only the span
                                     // of the most recent call.
@@ -148,7 +148,7 @@ namespace ILRewriteProfilerHelper
                                 }
                                 else if (MName.EndsWith("System.Web.HttpRuntime.ProcessRequestNoDemand")) // if we are in same thread as request
                                 {
-                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, url, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, url, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
 
@@ -319,7 +319,7 @@ namespace ILRewriteProfilerHelper
                                      HelperThreadLocal.setTlsData(tlsData);
                                      HelperThreadLocal.incrementHelperDepth(MName);
 
-                                     IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                     IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
                 
 			                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
@@ -364,7 +364,7 @@ namespace ILRewriteProfilerHelper
                                         }
                                     }
 
-                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                               }
@@ -375,7 +375,7 @@ namespace ILRewriteProfilerHelper
                                         break;
                                     }
 
-	                                IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+	                                IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 			                          strspan = Marshal.PtrToStringAnsi(spanPtr);
 
                                 }
@@ -442,7 +442,7 @@ namespace ILRewriteProfilerHelper
                                         }
                                     }
 
-                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
@@ -539,7 +539,7 @@ namespace ILRewriteProfilerHelper
 
                                    // The span carries the real response status, not -1, whenever a
                                    // response was present.
-                                   IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", statusCode, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                   IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", statusCode, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                    strspan = Marshal.PtrToStringAnsi(spanPtr);
 
@@ -549,8 +549,8 @@ namespace ILRewriteProfilerHelper
                                     if (httpContext != null && httpContext.Items != null && httpContext.Items.ContainsKey(ND_ORIG_REQUEST))
                                     {
                                         httpContext.Items.Remove(ND_ORIG_REQUEST);
-                                        IntPtr endTime = ILRewriteProfilerHelper.Native.NativeMethods.endFP_Bridge(tlsData, funcInfo32, statusCode, urlstID);
-                                        strspan = Marshal.PtrToStringAnsi(endTime);
+                                        IntPtr endPtr = ILRewriteProfilerHelper.Native.NativeMethods.endFP_Bridge(tlsData, funcInfo32, statusCode, wallTime);
+                                        strspan = Marshal.PtrToStringAnsi(endPtr);
                                     }
                                 }
 
@@ -581,15 +581,15 @@ namespace ILRewriteProfilerHelper
 
                                     }
 
-                                    // This send passes 0 in the urlstID slot. The end call below
-                                    // passes the real urlstID.
-                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", statusCode, 0, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                    // This send passes 0 in the wallTime slot. The end call below
+                                    // passes the real wallTime.
+                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", statusCode, 0, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
 
-                                    IntPtr EndTime = ILRewriteProfilerHelper.Native.NativeMethods.endFP_Bridge(tlsData, funcInfo32, statusCode, urlstID);
+                                    IntPtr endPtr = ILRewriteProfilerHelper.Native.NativeMethods.endFP_Bridge(tlsData, funcInfo32, statusCode, wallTime);
 
-                                    strspan = Marshal.PtrToStringAnsi(EndTime);
+                                    strspan = Marshal.PtrToStringAnsi(endPtr);
 
                                 }
                             }
@@ -677,7 +677,7 @@ namespace ILRewriteProfilerHelper
 			                            }
 			                            // Callout spans are sent with status 200 at entry, before
 			                            // any response exists.
-			                            IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", 200, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+			                            IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", 200, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
 			                            strspan = Marshal.PtrToStringAnsi(spanPtr);
                                   }
@@ -727,7 +727,7 @@ namespace ILRewriteProfilerHelper
 				                        }
 			                        	}
 
-				                        IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", 200, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+				                        IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", 200, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
 				                        strspan = Marshal.PtrToStringAnsi(spanPtr);          
 
@@ -793,7 +793,7 @@ namespace ILRewriteProfilerHelper
                                     {
                                         instance = "GET_ASYNC";
                                     }
-                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, instance, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, instance, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, startTime, 0/* exceptioncode*/);
 
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
@@ -842,7 +842,7 @@ namespace ILRewriteProfilerHelper
                                          Log(ConstantParams.ERROR, "Enter:RedisCache object is passed null ");
                                          break;
                                       }
-                                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 1, ND_BE_NAME, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, burnTime, keyHash);
+                                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 1, ND_BE_NAME, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, startTime, keyHash);
 
                                       strspan = Marshal.PtrToStringAnsi(spanPtr);
                                    }
@@ -881,7 +881,7 @@ namespace ILRewriteProfilerHelper
                                         squery = squery.Substring(0, 2048);
                                     }
 
-                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0, null, sqlParam, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0, null, sqlParam, startTime, 0/* exceptioncode*/);
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
 
                                    }
@@ -951,7 +951,7 @@ namespace ILRewriteProfilerHelper
 			                         }
 
 			
-			                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32,0,  mongoOperatorType, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0/*status*/, null, null /*sqlparam*/, burnTime, 0/* exceptioncode*/);
+			                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32,0,  mongoOperatorType, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0/*status*/, null, null /*sqlparam*/, startTime, 0/* exceptioncode*/);
 
 			                        strspan = Marshal.PtrToStringAnsi(spanPtr);
 
@@ -996,7 +996,7 @@ namespace ILRewriteProfilerHelper
                                             squery = squery.Substring(0, 2048);
                                         }
 
-                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0 /*status*/, null, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0 /*status*/, null, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
                                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                                    }
                                    else if (MName.EndsWith("Oracle.ManagedDataAccess.Client.OracleConnection.Open"))
@@ -1032,7 +1032,7 @@ namespace ILRewriteProfilerHelper
                                             squery = squery.Substring(0, 2048);
                                         }
 
-                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 /*status*/, null, oracleParam, burnTime, 0/* exceptioncode*/);
+                                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, squery, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 /*status*/, null, oracleParam, startTime, 0/* exceptioncode*/);
                                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                                    }
                                 }
@@ -1100,7 +1100,7 @@ namespace ILRewriteProfilerHelper
                                         NativeMethods.dumpLogMessage_Bridge(tlsData, logMessage);
                                     }
 
-                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
                                 catch (Exception customLogExcp)
@@ -1112,7 +1112,7 @@ namespace ILRewriteProfilerHelper
                                 // This second span, which carries the method name, is sent even
                                 // when the block above threw. A successful call therefore sends
                                 // two spans.
-                                IntPtr methodSpanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, MName, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                IntPtr methodSpanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, MName, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
                                 strspan = Marshal.PtrToStringAnsi(methodSpanPtr);
                             }
                             break;
@@ -1123,7 +1123,7 @@ namespace ILRewriteProfilerHelper
                                 // This case starts a flow of its own without a web request. It
                                 // ignores the thread's earlier tlsData and reads the context back
                                 // from the bridge afterwards.
-                                NativeMethods.startFP_BridgeCore(null, MName, "btStr", null, null, null, 0, burnTime, ref fpStatus);
+                                NativeMethods.startFP_BridgeCore(null, MName, "btStr", null, null, null, 0, startTime, ref fpStatus);
 
                                 tlsData = NativeMethods.getTlsData_Bridge();
                                 if (tlsData == IntPtr.Zero)
@@ -1131,7 +1131,7 @@ namespace ILRewriteProfilerHelper
                                     break;
                                 }
 
-                                IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, MName, -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, MName, -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
                                 strspan = Marshal.PtrToStringAnsi(spanPtr);
                             }
                             break;
@@ -1152,7 +1152,7 @@ namespace ILRewriteProfilerHelper
                                     // passed straight to the native calls.
                                     IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, collOutInfo);
                                     
-                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, startTime, 0/* exceptioncode*/);
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
                                 else if (MName.EndsWith("RabbitMQ.Client.Impl.ModelBase.BasicPublish"))
@@ -1161,7 +1161,7 @@ namespace ILRewriteProfilerHelper
 
                                     string collOutInfo = getConnectionStringForMQ(consumerTag);
                                     IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, collOutInfo);
-                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, burnTime, 0/* exceptioncode*/);
+                                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, startTime, 0/* exceptioncode*/);
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
                             }
@@ -1183,7 +1183,7 @@ namespace ILRewriteProfilerHelper
                                    ILRewriteProfilerHelper.Native.NativeMethods.setTlsData_Bridge(tlsData);
                                 }
 
-                                IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                 strspan = Marshal.PtrToStringAnsi(spanPtr);
 
@@ -1201,7 +1201,7 @@ namespace ILRewriteProfilerHelper
                                 }
 
 
-                                 IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                                 IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                                  strspan = Marshal.PtrToStringAnsi(spanPtr);
                                
@@ -1232,7 +1232,7 @@ namespace ILRewriteProfilerHelper
                     else
                     {
                         Log(ConstantParams.WARNING, "HERE tlsdata:" + tlsData);
-                        IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, urlstID, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, burnTime, 0/* exceptioncode*/);
+                        IntPtr spanPtr = ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null/*status*/, null/*sqlparam*/, startTime, 0/* exceptioncode*/);
 
                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                     }

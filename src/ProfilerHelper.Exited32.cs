@@ -123,7 +123,7 @@ namespace ILRewriteProfilerHelper
               // aLocalVar is used as the address of a 64-bit value that was saved when the method
               // was entered. Duration works from it, and the next lines read the raw value at that
               // address, which is passed on as val.
-              long endTime = PerfCounter.Duration(aLocalVar);
+              long duration = PerfCounter.Duration(aLocalVar);
               long val = 0;
               val = *(long*)aLocalVar;
               int callout = 0;
@@ -175,7 +175,7 @@ namespace ILRewriteProfilerHelper
                                        {
                                           // The report must go out before the TLS data can be
                                           // freed below, because it uses tls_data.
-                                          IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                                          IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                                           strspan = Marshal.PtrToStringAnsi(spanPtr);
                                        }
                                        catch(Exception e)
@@ -220,7 +220,7 @@ namespace ILRewriteProfilerHelper
                               int respCode = 0;              
                               // No status code is available on this path, so 0 is sent as the
                               // response code.
-                              IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                              IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", respCode , duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                               strspan = Marshal.PtrToStringAnsi(spanPtr);
 
                               // Same order as the ASP.NET Core path: report first, then reduce the
@@ -244,7 +244,7 @@ namespace ILRewriteProfilerHelper
                  {
                    // The request-stream phase is reported with -1, meaning no response code exists
                    // yet.
-                   IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                   IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                    strspan = Marshal.PtrToStringAnsi(spanPtr);
                  }
                  else if(methodNameStr.EndsWith("System.Threading.IThreadPoolWorkItem.ExecuteWorkItem"))
@@ -258,17 +258,17 @@ namespace ILRewriteProfilerHelper
                    // For WCF the depth is reduced before the report, which is the reverse of the
                    // web request paths.
                    HelperThreadLocal.reduceHelperDepth();
-                   IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                   IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                    strspan = Marshal.PtrToStringAnsi(spanPtr);
 
                  }else if(methodNameStr.EndsWith("NLog.Logger.Error"))
                  {
-                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                       strspan = Marshal.PtrToStringAnsi(spanPtr);
                  }
                  else if(methodNameStr.EndsWith("Microsoft.Practices.EnterpriseLibrary.ExceptionHandling.ExceptionManager.HandleException"))
                  {
-                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                       strspan = Marshal.PtrToStringAnsi(spanPtr);
                  }
                  break;
@@ -331,7 +331,7 @@ namespace ILRewriteProfilerHelper
                         }
                         /* IIS code end */  
 
-                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName, 200, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, request.RequestUri.OriginalString, null, val, 0);
+                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName, 200, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, request.RequestUri.OriginalString, null, val, 0);
                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                      }
                   }
@@ -357,7 +357,7 @@ namespace ILRewriteProfilerHelper
                         }
                         // As with HttpClient, 200 is sent as the response code and the original,
                         // unescaped URI string is passed along.
-                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName, 200, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, request.RequestUri.OriginalString, null, val, 0);
+                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, backendName, 200, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, IIS_ADD_HEADER, request.RequestUri.OriginalString, null, val, 0);
                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                       } /* IIS code end */  
                    }
@@ -396,7 +396,7 @@ namespace ILRewriteProfilerHelper
                    }
                    else if(methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.SetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetStringAsync"))
                    {           
-                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                      IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                       strspan = Marshal.PtrToStringAnsi(spanPtr);
                    }
                    break;
@@ -438,7 +438,7 @@ namespace ILRewriteProfilerHelper
                               break;
                           }
                           // A single space is sent as the backend name, not an empty string.
-                          IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, " ", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                          IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, " ", -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                           strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("Microsoft.Data.SqlClient.SqlConnection.OpenAsync"))
@@ -495,7 +495,7 @@ namespace ILRewriteProfilerHelper
                   {
                           // The hash code of args1 is passed as the last argument, so the native
                           // side can tell the exit of one command apart from another.
-                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, args1.GetHashCode());
+                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, args1.GetHashCode());
                           strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.SetString") || methodNameStr.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetStringAsync"))
@@ -513,7 +513,7 @@ namespace ILRewriteProfilerHelper
                         }
                         else
                         {
-                              IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                              IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                               strspan = Marshal.PtrToStringAnsi(spanPtr);
                         }
                    }
@@ -523,7 +523,7 @@ namespace ILRewriteProfilerHelper
                    {    
                         // These Mongo operations are reported with the shared ND_BE_NAME, which is
                         // whatever name the last connection set.
-                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                        IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                         strspan = Marshal.PtrToStringAnsi(spanPtr);
                    }
                    break;
@@ -551,7 +551,7 @@ namespace ILRewriteProfilerHelper
                   }
                   else if(methodNameStr.EndsWith("System.Data.OracleClient.OracleCommand.ExecuteReader") || methodNameStr.EndsWith("System.Data.OracleClient.OracleCommand.ExecuteNonQueryInternal"))
                   {
-                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                           strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("Oracle.ManagedDataAccess.Client.OracleConnection.Open"))
@@ -577,19 +577,19 @@ namespace ILRewriteProfilerHelper
                   }
                   else if(methodNameStr.EndsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteReader") || methodNameStr.EndsWith("Oracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQuery"))
                   {
-                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                          IntPtr  spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                           strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   break;
           case callouts.CUSTOM_LOG:
                    // This kind is reported with no backend name and no response code.
-                   IntPtr logSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                   IntPtr logSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                    strspan = Marshal.PtrToStringAnsi(logSpanPtr);
                    break;
           case callouts.CUSTOM_ENTRY:
                 // The method name itself is sent as the backend. endFP_Bridge is then called, and
                 // its result replaces the span string from the first call.
-                IntPtr methodSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, methodNameStr, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                IntPtr methodSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, methodNameStr, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                 strspan = Marshal.PtrToStringAnsi(methodSpanPtr);
                 IntPtr endPtr = NativeMethods.endFP_Bridge(tls_data, functionId, 0, val);
                 strspan = Marshal.PtrToStringAnsi(endPtr);
@@ -605,7 +605,7 @@ namespace ILRewriteProfilerHelper
                        string mConsumerTag = args1.ToString();
                        // The header flag argument is always 1 for the RabbitMQ consume and publish
                        // paths.
-                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
+                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
                        strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   else if(methodNameStr.EndsWith("RabbitMQ.Client.Impl.ModelBase.BasicPublish"))
@@ -615,7 +615,7 @@ namespace ILRewriteProfilerHelper
                        // args2 is converted to a string here. If args2 is null, ToString throws
                        // and the publish is not reported.
                        string mConsumerTag = args2.ToString(); 
-                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
+                       IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, connectionString, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 1 , null, null,val, 0);
                        strspan = Marshal.PtrToStringAnsi(spanPtr);
                   }
                   break;
@@ -630,7 +630,7 @@ namespace ILRewriteProfilerHelper
                   }
                   else
                   {
-                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                    IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                     // The depth is reduced only after the report is sent.
                     HelperThreadLocal.reduceHelperDepth();
@@ -639,7 +639,7 @@ namespace ILRewriteProfilerHelper
             default:
                  // Any other callout kind gets a plain timing report with no backend name and no
                  // response code.
-                 IntPtr defaultSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+                 IntPtr defaultSpanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
                  strspan = Marshal.PtrToStringAnsi(defaultSpanPtr);
                  break;
           }
@@ -647,7 +647,7 @@ namespace ILRewriteProfilerHelper
         else
         {
              // For all non-callouts continue, it can be event or partial instrumentation
-             IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , endTime, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
+             IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tls_data, functionId, 1, "", -1 , duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0 , null, null, val, 0);
              strspan = Marshal.PtrToStringAnsi(spanPtr);
         }
      }
