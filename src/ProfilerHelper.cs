@@ -409,11 +409,10 @@ namespace ILRewriteProfilerHelper
                     }
                 }
 
-                Uri u = uri;
 
-                string scheme = u.Scheme;                  // e.g. "http"
-                string host = u.Host;                     // e.g. "API"
-                int port = u.IsDefaultPort ? -1 : u.Port;  // -1 if default
+                string scheme = uri.Scheme;                  // e.g. "http"
+                string host = uri.Host;                     // e.g. "API"
+                int port = uri.IsDefaultPort ? -1 : uri.Port;  // -1 if default
 
                 string backend_name = $"{scheme}|{host}|{(port == -1 ? "NA" : port.ToString())}|{uri.ToString()}";
 
@@ -453,7 +452,6 @@ namespace ILRewriteProfilerHelper
                 // The authority holds the port when it is not the scheme's default.
                 string uri_host = hreq.RequestUri.Authority;
 
-                String port = "NA";
                 string backend_name1 = null;
                 if (uri_host == null)
                 {
@@ -461,7 +459,7 @@ namespace ILRewriteProfilerHelper
                 }
 
                 //Extract Port Number and value and separate Protocol
-                String separateProt = null;
+                String portPart = null;
                 // The scheme is taken from the raw string up to the first ':'. A string with no
                 // ':' makes IndexOf return -1, Substring throws, and the catch below returns the
                 // placeholder.
@@ -473,20 +471,19 @@ namespace ILRewriteProfilerHelper
                     //Extract Port Number and value
                     // The port field is filled only when the authority carries a port (its last
                     // ':', after an IPv6 host's brackets). Otherwise the port stays "NA".
-                    separateProt = hreq.RequestUri.IsDefaultPort ? null : StringFunctions.StrRChr(uri_host, ':');
-                    if (separateProt != null)
+                    portPart = hreq.RequestUri.IsDefaultPort ? null : StringFunctions.StrRChr(uri_host, ':');
+                    if (portPart != null)
                     {
                         //Extract Virtual Host
                         int index = uri_host.LastIndexOf(':');
                         uri_host = uri_host.Substring(0, index);
                         backend_name1 = string.Format("{0}|{1}|{2}|{3:D}",
                         prt, uri_host,
-                        Convert.ToInt32(separateProt.Substring(1)),
+                        Convert.ToInt32(portPart.Substring(1)),
                         urlstring);
                     }
                     else
                     {
-                        separateProt = StringFunctions.StrChr(uri_host, '/');
                         backend_name1 = string.Format("{0}|{1}|NA|{2:D}", prt, uri_host, urlstring);
                     }
 
@@ -538,35 +535,33 @@ namespace ILRewriteProfilerHelper
             // request is actually sent to.
             string uri_host = hreq.Address.Authority;
 
-            String port = "NA";
-            port = urlstring.Substring(urlstring.IndexOf("//") + 2);
+            string urlWithoutScheme = urlstring.Substring(urlstring.IndexOf("//") + 2);
             if (uri_host == null)
             {
                 return backend_name;
             }
             //Extract Port Number and value and separate Protocol
-            String separateProt = null;
+            String portPart = null;
             String prt = urlstring.Substring(0, urlstring.IndexOf(":"));
             if (prt != null)
             {
                 backend_name1 = prt + "://" + hreq.Address.Host;
 
                 //Extract Port Number and value
-                separateProt = hreq.Address.IsDefaultPort ? null : StringFunctions.StrRChr(uri_host, ':');
-                if (separateProt != null)
+                portPart = hreq.Address.IsDefaultPort ? null : StringFunctions.StrRChr(uri_host, ':');
+                if (portPart != null)
                 {
                     //Extract Virtual Host
                     int index = uri_host.LastIndexOf(':');
                     uri_host = uri_host.Substring(0, index);
                     backend_name = string.Format("{0}|{1}|{2}|{3:D}",
                     prt, uri_host,
-                    Convert.ToInt32(separateProt.Substring(1)),
-                    port);
+                    Convert.ToInt32(portPart.Substring(1)),
+                    urlWithoutScheme);
                 }
                 else
                 {
-                    separateProt = StringFunctions.StrChr(uri_host, '/');
-                    backend_name = string.Format("{0}|{1}|NA|{2:D}", prt, uri_host, port);
+                    backend_name = string.Format("{0}|{1}|NA|{2:D}", prt, uri_host, urlWithoutScheme);
                 }
 
 
@@ -594,10 +589,10 @@ namespace ILRewriteProfilerHelper
             return backend_name;
         }
 
-        internal static string getBackendNameForSql(string get_backend_name)
+        internal static string getBackendNameForSql(string connectionString)
         {
             string backend_name = "UnknownBackEnd";
-            if (get_backend_name == null)
+            if (connectionString == null)
             {
                 ND_BE_NAME = backend_name;
                 return ND_BE_NAME;
@@ -616,7 +611,7 @@ namespace ILRewriteProfilerHelper
             // The connection string is split on ';'. Each entry is classified by the first
             // matching keyword in the order below, so an entry matching several keywords is
             // handled by the earliest branch only.
-            string[] arr_backend_name = get_backend_name.Split(';');
+            string[] arr_backend_name = connectionString.Split(';');
             for (int i = 0; i < arr_backend_name.Length; i++)
             {
                 // The keyword checks use Contains on the whole entry, value included. An entry
@@ -831,11 +826,11 @@ namespace ILRewriteProfilerHelper
             return ND_BE_NAME.Replace(',', '_');
         }
         //Read Connection String : protocol(host:port,queue_manager:host:port)
-        internal static string getConnectionStringForMQ(string get_connection_string)
+        internal static string getConnectionStringForMQ(string connectionString)
         {
             //This Method gets Connection_String
             string backend_name = "connection_string";
-            if (get_connection_string == null)
+            if (connectionString == null)
             {
                 ND_BE_NAME = backend_name;
                 return ND_BE_NAME;
@@ -847,7 +842,7 @@ namespace ILRewriteProfilerHelper
 
             // The string must contain a comma, and the part after the first comma must have at
             // least three ':' separated pieces. Otherwise the indexing below throws.
-            string[] arr_connection_string = get_connection_string.Split(',');
+            string[] arr_connection_string = connectionString.Split(',');
 
             string queue_manager = arr_connection_string[1];
 
@@ -881,11 +876,11 @@ namespace ILRewriteProfilerHelper
 
         }
         //Read Connection String : Data Source=host:port/service;User ID=user;Password=password
-        internal static string getBackendNameForOracle(string get_oracle_backendName)
+        internal static string getBackendNameForOracle(string connectionString)
         {
             string backend_name = "UnknownBackEnd";
 
-            if (get_oracle_backendName == null)
+            if (connectionString == null)
             {
                 ND_BE_NAME = backend_name;
                 return ND_BE_NAME;
@@ -905,7 +900,7 @@ namespace ILRewriteProfilerHelper
 
 
 
-            string[] arr_backend_name = get_oracle_backendName.Split(';');
+            string[] arr_backend_name = connectionString.Split(';');
 
             for (int i = 0; i < arr_backend_name.Length; i++)
             {

@@ -6,15 +6,6 @@ namespace ILRewriteProfilerHelper.cHelper
     internal static class StringFunctions
     {
         /// <summary>
-        /// Like strchr: the rest of str from the first occurrence of c, or null when there is none.
-        /// </summary>
-        public static string StrChr(string str, char c)
-        {
-            int index = str == null ? -1 : str.IndexOf(c);
-            return index < 0 ? null : str.Substring(index);
-        }
-
-        /// <summary>
         /// Like strrchr: the rest of str from the last occurrence of c, or null when there is none.
         /// </summary>
         public static string StrRChr(string str, char c)
