@@ -323,7 +323,7 @@ namespace ILRewriteProfilerHelper
 
     #endregion End function
 
-    #region exception analysiss
+    #region exception analysis
 
     public static void SendExceptionData(nint tlsData, object args4)
     {

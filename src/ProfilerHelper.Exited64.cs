@@ -62,7 +62,7 @@ public partial class ProfilerHelper
            switch((callouts)calloutInfo) {
              
              case callouts.HTTP_ENTRY:
-             #region ProcessRequestNoDemandHandler
+             #region HttpEntry
 	       // One tag covers both the ASP.NET Core hosting entry point and the classic HttpRuntime
 	       // entry point, so the method name prefix picks the branch.
 	       if(methodName.StartsWith("Microsoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync(")) {
@@ -134,10 +134,10 @@ public partial class ProfilerHelper
                           }
                         }
               }
-             #endregion ProcessRequestNoDemandHandler
+             #endregion HttpEntry
              break;
             case callouts.ASYNC_CALL:
-             #region WebClientHandler
+             #region AsyncCall
              // The status argument is -1 for these client-side and logging hooks because there is
              // no HTTP status to report at this point.
              if(methodName.StartsWith("System.Net.HttpWebRequest.GetRequestStream(")||methodName.StartsWith("System.Net.HttpWebRequest.BeginGetRequestStream(")){
@@ -157,10 +157,10 @@ public partial class ProfilerHelper
                 IntPtr ptr = NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, "", -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, 0,null, null, starttime, 0);
 	        strspan = Marshal.PtrToStringAnsi(ptr);
 	     }
-	     #endregion WebClientHandler
+	     #endregion AsyncCall
             break;
            case callouts.HTTP_CALLOUT: // HttpClientHandler SendAsync.
-               #region HttpClientTest
+               #region HttpCallout
                var instanceType = args0.GetType();
                if (instanceType == null)
                {
@@ -216,10 +216,10 @@ public partial class ProfilerHelper
 	            strspan = Marshal.PtrToStringAnsi(ptr);
 	          }
 	      }
-	      #endregion HttpClientTest
+	      #endregion HttpCallout
 	      break;
             case callouts.REDIS:
-              #region SystemDataSqlClientSqlCommand
+              #region Redis
               // The same sync/async rule applies as for HttpClient: a returned Task hands
               // completion reporting to TaskCompletionHandler.
               int redisComplete = 1;
@@ -233,7 +233,7 @@ public partial class ProfilerHelper
 	      // equal hash codes could not be told apart.
 	      NativeMethods.SendToNDC_BridgeCore(tlsData, fId, 1, backendName, -1, durationTick, (UInt64)Thread.CurrentThread.ManagedThreadId, redisComplete, null, null, starttime, args0.GetHashCode());
               break;
-	      #endregion SystemDataSqlClientSqlCommand
+	      #endregion Redis
 	    case callouts.MSSQL_CALLOUT:
               #region MicrosoftDataSqlClientSqlCommand
              // The synchronous SqlClient paths always report as complete = 1.
@@ -317,10 +317,10 @@ public partial class ProfilerHelper
 	      }
 	    break;
 	    // Tag 83 is handled on exit by doing nothing.
-	    case callouts.CUSTOM_LOG: //tagvalue is 83 jdbcConnect
-	      #region JdbcConnectionConnect
+	    case callouts.CUSTOM_LOG:
+	      #region CustomLog
 	      break;
-	      #endregion JdbcConnectionConnect
+	      #endregion CustomLog
             #region RabbitMQConsumeAndPublish
 	    case callouts.CUSTOM_ENTRY: //only endfp
               // For tag 6 the method name goes in the backend-name slot, and the exit is reported
@@ -353,7 +353,7 @@ public partial class ProfilerHelper
 	      NativeMethods.freeTLSData(tlsData);
 	      break;
 	    case callouts.MOVENEXT_METHOD:
-              #region RPCJavaAPI
+              #region MoveNext
 	      // This check never succeeds here, because the method already returned when tlsData was
 	      // zero.
 	      if(tlsData == IntPtr.Zero)
@@ -366,7 +366,7 @@ public partial class ProfilerHelper
               // this path.
               HelperThreadLocal.reduceHelperDepth();
               break;
-            #endregion RPCJavaAPI
+            #endregion MoveNext
 	    default:
 	      // An unknown tag, or a non-callout function at the end, gets a generic exit record with
 	      // an empty backend, status -1, complete = 0 and a zero hash.
