@@ -107,7 +107,7 @@ namespace ILRewriteProfilerHelper
         string NVCookieValue ="";
         string hdrValue = "";
         IntPtr v_tlsData = IntPtr.Zero;
-        IntPtr hrdPtr= IntPtr.Zero;
+        IntPtr hdrKeyPtr= IntPtr.Zero;
         try
         {
           v_tlsData = NativeMethods.getTlsData_Bridge();
@@ -125,14 +125,14 @@ namespace ILRewriteProfilerHelper
               if(NativeMethods.enableNVNDFlag() == 1)
                     GetNDNVCookie(context, ref NDCookieValue, ref NVCookieValue, ref NDCookieName);
               // Collect the correlation id header
-              if(hrdPtr == (IntPtr)0)
-                hrdPtr = NativeMethods.getCorrelationIdHeaderBridge();
+              if(hdrKeyPtr == IntPtr.Zero)
+                hdrKeyPtr = NativeMethods.getCorrelationIdHeaderBridge();
                 
-              if(hrdPtr == IntPtr.Zero)
+              if(hdrKeyPtr == IntPtr.Zero)
                   hdrValue = "";
               else
                   {
-                    string hdrKey = Marshal.PtrToStringAnsi(hrdPtr);
+                    string hdrKey = Marshal.PtrToStringAnsi(hdrKeyPtr);
                     hdrValue = (string)context.Request.Headers[hdrKey];
                     
                     // The header may appear more than once in the request; keep only the first value.
@@ -189,17 +189,17 @@ namespace ILRewriteProfilerHelper
                   // headers also become %2C.
                   requestHeaders = new StringBuilder(requestHeaders).Replace(",", "%2C").Replace("\n", "%A").Replace("\r", "%4D").Replace("'", "%39").Replace("\"", "%34").Replace("\\", "%5C").Replace("|", "%124").Replace(":", "%3A").Replace("^", "%5E").Replace(";", "%3B").ToString();
                 }
-              int TIErrorFlag = 0;
+              int faultFlag = 0;
 
               // startFP creates the native transaction, and its TLS pointer is only available
               // afterwards through getTlsData_Bridge. The error flag must be checked before the
               // pointer is stored anywhere.
-              NativeMethods.startFP_BridgeCore(hdrStr, url, requestHeaders, NDCookieValue,NVCookieValue, hdrValue, timediff, timestamp, ref TIErrorFlag);
+              NativeMethods.startFP_BridgeCore(hdrStr, url, requestHeaders, NDCookieValue,NVCookieValue, hdrValue, timediff, timestamp, ref faultFlag);
               v_tlsData = NativeMethods.getTlsData_Bridge();
               // A nonzero flag ends the transaction at once with status 503 and frees the native
               // data before throwing. The pointer is then never written to Items or the native
               // slot.
-              if (TIErrorFlag != 0)
+              if (faultFlag != 0)
               {
                 context.Response.StatusCode =  503;
                 IntPtr dataReturned = NativeMethods.endFP_Bridge(v_tlsData, 0, context.Response.StatusCode, timestamp);

@@ -1146,11 +1146,11 @@ namespace ILRewriteProfilerHelper
                                 {
                                     String consumerTag = args0.ToString();
 
-                                    string collOutInfo = getConnectionStringForMQ(consumerTag);
+                                    string backendName = getConnectionStringForMQ(consumerTag);
 
                                     // tlsData is not checked in this case, so a zero pointer is
                                     // passed straight to the native calls.
-                                    IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, collOutInfo);
+                                    IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, backendName);
                                     
                                     IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, startTime, 0/* exceptioncode*/);
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
@@ -1159,8 +1159,8 @@ namespace ILRewriteProfilerHelper
                                 {
                                     String consumerTag = args0.ToString();
 
-                                    string collOutInfo = getConnectionStringForMQ(consumerTag);
-                                    IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, collOutInfo);
+                                    string backendName = getConnectionStringForMQ(consumerTag);
+                                    IntPtr headerToSend = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, backendName);
                                     IntPtr spanPtr = NativeMethods.SendToNDC_BridgeCore(tlsData, funcInfo32, 0, "", -1, wallTime, (UInt64)Thread.CurrentThread.ManagedThreadId,0,null,null, startTime, 0/* exceptioncode*/);
                                     strspan = Marshal.PtrToStringAnsi(spanPtr);
                                 }
